@@ -7,10 +7,21 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
-using Storage;
+using static ObvoRia.Storage;
 
 namespace ObvoRia
 {
+    /// <summary>A signed launcher build as the Worker lists it.</summary>
+    public class LauncherRelease
+    {
+        public string Version { get; set; }
+        public string Sha256 { get; set; }
+        public long Size { get; set; }
+        public string Notes { get; set; }
+        public string Signature { get; set; }
+        public string Published { get; set; }
+    }
+
     /// <summary>
     /// Launcher self-update. The binary is never trusted because it is
     /// somewhere we downloaded it from: it is trusted because the release
@@ -239,7 +250,7 @@ namespace ObvoRia
             catch (WebException ex)
             {
                 var res = ex.Response as HttpWebResponse;
-                if (res == null) throw new AuthException("network", SupabaseAuthClient.ThaiMessage("network"), true);
+                if (res == null) throw new AuthException("network", SupabaseAuthClient.ThaiMessage("network", 0, null), true);
                 using (res)
                 {
                     // 404 means nothing is published yet, so callers get null rather than an
@@ -374,7 +385,7 @@ namespace ObvoRia
             {
                 TryDelete(tmp);
                 var res = ex.Response as HttpWebResponse;
-                if (res == null) throw new AuthException("network", SupabaseAuthClient.ThaiMessage("network"), true);
+                if (res == null) throw new AuthException("network", SupabaseAuthClient.ThaiMessage("network", 0, null), true);
                 using (res) throw new AuthException("http_" + (int)res.StatusCode,
                     res.StatusCode == HttpStatusCode.NotFound ? "เวอร์ชันนี้ไม่มีบนเซิร์ฟเวอร์แล้ว กดตรวจหาอัปเดตอีกครั้ง" : "ดาวน์โหลดอัปเดตไม่สำเร็จ (HTTP " + (int)res.StatusCode + ")", false, (int)res.StatusCode);
             }

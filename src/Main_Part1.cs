@@ -153,7 +153,7 @@ namespace ObvoRia {
     public string Code { get; private set; }
     public bool IsNetwork { get; private set; }
     public int Status { get; private set; }
-    public AuthException(string code, string message, bool network, int status) : base(message) { Code = code ?? ""; IsNetwork = network; Status = status; }
+    public AuthException(string code, string message, bool network, int status = 0) : base(message) { Code = code ?? ""; IsNetwork = network; Status = status; }
     /// <summary>
     /// Network failures never mark the session invalid. Otherwise a 401/403 status or one of the
     /// listed codes does.

@@ -325,12 +325,12 @@ namespace ObvoRia {
                 // A new sign-in with remember: true stores a fresh session, so Remembered() below
                 // has something to resume.
                 string firstRefresh = s.RefreshToken;
-                AuthSession resumed = svc.Resume(svc.Remembered(), remember: true);
+                AuthSession resumed = svc.Resume(svc.Remembered(), save: true);
                 Check(resumed.RefreshToken != firstRefresh && resumed.AccessToken != s.AccessToken,
                       "refresh rotates tokens");
                 // s still holds the first refresh token, which the server has already consumed.
                 // This must be reported as SessionInvalid, unlike a network failure.
-                AuthException stale = Expect(() => svc.Resume(s, remember: true));
+                AuthException stale = Expect(() => svc.Resume(s, save: true));
                 Check(stale.SessionInvalid, "old refresh token rejected as invalid session");
                 report.Add("PASS: remembered session resumes with refresh token; reused token is rejected");
 
@@ -338,7 +338,7 @@ namespace ObvoRia {
                 sb.SetRole("new.player@example.com", "admin");
                 // The role is changed only on the server. It must reach the client through the
                 // next Resume, not through the cached session.
-                resumed = svc.Resume(svc.Remembered(), remember: true);
+                resumed = svc.Resume(svc.Remembered(), save: true);
                 Check(resumed.IsAdminRole() && UserContext.Online(resumed).CanManageCatalog,
                       "admin role comes from server profile");
                 svc.UpdateDisplayName(resumed, "ฟ็อกซ์แอดมิน");
