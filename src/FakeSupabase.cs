@@ -69,7 +69,7 @@ namespace ObvoRia
         public readonly Dictionary<string, byte[]> Objects = new Dictionary<string, byte[]>();
         private class Upload { public string Key; public SortedDictionary<int, byte[]> Parts = new SortedDictionary<int, byte[]>(); }
         private readonly Dictionary<string, Upload> uploads = new Dictionary<string, Upload>();
-        public int Cancels, PartsReceived, Aborts, Completes;
+        public int Cancels, PartsReceived, Aborts, Completes, StatusCalls;
 
         // ── membership ──
         private readonly Dictionary<string, DateTime> memberUntil = new Dictionary<string, DateTime>();
@@ -904,6 +904,7 @@ namespace ObvoRia
                 if (!pays.TryGetValue(id, out p) || p.User != u.Id) { status = 403; json = Err("not_yours", "ไม่ใช่รายการของบัญชีนี้"); return; }
                 if (r.Path.StartsWith("/v1/pay/status") && r.Method == "GET")
                 {
+                    StatusCalls++;
                     json = J(Settle(p));
                 }
                 else if (r.Path == "/v1/pay/cancel" && r.Method == "POST")

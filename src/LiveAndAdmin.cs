@@ -221,6 +221,13 @@ namespace ObvoRia
             Run(s, () => login.Client.AdminLiveHide(s, streamerId, hidden, note));
         }
 
+        /// <summary>รูปอวาตาร์ของคนไลฟ์ — โหลดเฉพาะ URL ที่ Live.AvatarRe รับเท่านั้น</summary>
+        public System.Threading.Tasks.Task<byte[]> AvatarBytes(string url)
+        {
+            if (!Live.AvatarRe.IsMatch(url ?? "")) throw new AuthException("bad_input", "รายการไม่ถูกต้อง", false, 0);
+            return System.Threading.Tasks.Task.Run(() => { using (var web = new System.Net.WebClient()) return web.DownloadData(url); });
+        }
+
         /// <summary>ภาพรวมหลังบ้าน</summary>
         public AdminOverview Overview(AuthSession s)
         {

@@ -9,7 +9,7 @@ namespace ObvoRia
     public partial class MainWindow : Window
     {
         // --- member UI ---
-        async void RefreshMembership()
+        async void LoadMembership()
         {
             if (membershipLoading || !DownloadsOnline)
                 return;
@@ -22,7 +22,7 @@ namespace ObvoRia
             var owner = s.UserId;
             MembershipInfo mi = null;
             string error = null;
-            try { mi = await System.Threading.Tasks.Task.Run(() => ds.Membership(s)); }
+            try { mi = await System.Threading.Tasks.Task.Run(() => ds.GetMembership(s)); }
             catch (AuthException ae) { error = ae.Message; }
             catch (Exception ex) { error = "ตรวจสถานะสมาชิกไม่สำเร็จ: " + ex.Message; }
             finally

@@ -35,7 +35,7 @@ namespace ObvoRia
             }
             // Toggling saves and re-renders the whole view, which rebuilds this card with the new
             // heart.
-            Button fav = Btn(data.IsFavorite(g, Key) ? "♥" : "♡", (Action)delegate { data.ToggleFavorite(g, Key); Save(); Render(); });
+            Button fav = Btn(data.IsFavorite(g, Key) ? "♥" : "♡", (Action)delegate { data.SetFavorite(g, Key, !data.IsFavorite(g, Key)); Save(); Render(); });
             fav.ToolTip = "รายการโปรด"; fav.Padding = new Thickness(8, 3, 8, 3);
             fav.HorizontalAlignment = HorizontalAlignment.Right; fav.VerticalAlignment = VerticalAlignment.Top; fav.Margin = new Thickness(8);
             top.Children.Add(fav);
@@ -137,29 +137,30 @@ namespace ObvoRia
         }
 
         /// <summary>
-        /// The finally block clears the busy state and re-renders the library for every status, and
-        /// also when LaunchAsync throws.
+        /// Plays a game. A store game first gets a play ticket from the server, which refuses a
+        /// non-member; the ticket goes to the game on its command line. The start is recorded in
+        /// LastPlayed, and a store game is followed for the live panel.
         /// </summary>
         async void Launch(Game g)
         {
-            SetBusy(true);
-            try
+            string exe = FullFile(g.Executable);
+            if (!File.Exists(exe)) { Alert("ยังไม่พบไฟล์เกม — ดาวน์โหลด/ติดตั้งจากรายการดาวน์โหลดก่อน"); return; }
+            bool store = ServerGame(g);
+            string args = "";
+            if (store)
             {
-                LaunchResult r = await LibraryService.LaunchAsync(user, g, true);
-                switch (r.Status)
-                {
-                    case LaunchStatus.Started: Notify("เริ่มเปิด " + g.Title); break;
-                    case LaunchStatus.AlreadyRunning: Notify("เกมนี้เปิดอยู่แล้ว"); break;
-                    case LaunchStatus.NeedsInstall: Alert("ยังไม่พบไฟล์เปิดเกม — ดาวน์โหลด/ติดตั้งจากหน้าเกมก่อน"); break;
-                    case LaunchStatus.RejectedByServer: Alert("เกมจากร้านเปิดเฉพาะสมาชิกที่ยืนยันตัวตนกับเซิร์ฟเวอร์"); break;
-                    case LaunchStatus.FileMissing: Alert("ยังไม่พบไฟล์เกม — ดาวน์โหลด/ติดตั้งจากรายการดาวน์โหลดก่อน"); break;
-                    case LaunchStatus.Failed: Alert("เปิดเกมไม่สำเร็จ — ตรวจว่าเครื่องมีไฟล์เกมครบ และลองสแกน/ซ่อมหรือดาวน์โหลดใหม่"); break;
-                    // Any status not listed above falls through to here and is shown by its enum
-                    // name.
-                    default: Alert("ยังเปิดเกมเวอร์ชันนี้ไม่ได้: " + r.Status); break;
-                }
+                AuthSession s = user.Session; var ds = downloads;
+                try { args = Membership.TicketArg + await System.Threading.Tasks.Task.Run(() => ds.PlayTicket(s, g.Id)); }
+                catch (AuthException ax) when (ax.Code == "not_member") { AskSubscribe(ax.Message); return; }
+                catch (AuthException ax) { Alert(ax.Message); return; }
+                catch (Exception ex) { Alert("เปิดเกมไม่สำเร็จ: " + ex.Message); return; }
             }
-            finally { SetBusy(false); RenderLibrary(); }
+            try { startProcess(new ProcessStartInfo(exe, args) { UseShellExecute = false, WorkingDirectory = Path.GetDirectoryName(Path.GetFullPath(exe)) }); }
+            catch (Exception ex) { Alert("เปิดเกมไม่สำเร็จ — ตรวจว่าเครื่องมีไฟล์เกมครบ และลองดาวน์โหลดใหม่: " + ex.Message); return; }
+            g.LastPlayed = DateTime.Now.ToString("o");
+            Save();
+            Notify("เริ่มเปิด " + g.Title);
+            if (store) StartLiveWatch(g, exe);
         }
 
         /// <summary>กล่องข้อความมาตรฐาน</summary>
@@ -230,7 +231,7 @@ namespace ObvoRia
             {
                 // The price is validated before the title, so a bad price is reported first even
                 // if the title is also empty.
-                decimal pr; if (!Catalog.TryParsePrice(price.Text, out pr)) { Alert("ราคาต้องเป็นตัวเลขมากกว่าหรือเท่ากับ 0"); return; }
+                decimal pr; if (!decimal.TryParse(price.Text, System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.InvariantCulture, out pr) || pr < 0) { Alert("ราคาต้องเป็นตัวเลขมากกว่าหรือเท่ากับ 0"); return; }
                 if (string.IsNullOrWhiteSpace(title.Text)) { Alert("ต้องระบุชื่อเกม"); return; }
                 // A new game gets a 32-character hex id (GUID in "N" format, no hyphens). An edit
                 // keeps the original id.
@@ -257,10 +258,9 @@ namespace ObvoRia
                 Button delete = Btn("ลบรายการ", delegate
                 {
                     if (MessageBox.Show(w, "ลบเกมนี้ออกจากรายการของร้านในเครื่องนี้?", "ยืนยัน", MessageBoxButton.OKCancel, MessageBoxImage.Warning) != MessageBoxResult.OK) return;
-                    // Removes every entry with this id and strips the id from every user's cart,
-                    // so no cart is left pointing at the deleted game. Values is copied to a list
-                    // before it is iterated.
-                    data.Games.RemoveAll(x => x.Id == original.Id); data.Carts.Values.ToList().ForEach(c => c.Remove(original.Id)); Save(); Render(); w.Close();
+                    // RemoveGame drops the game from the list, the guest cart and every account's
+                    // cart and favourites, so nothing is left pointing at the deleted game.
+                    data.RemoveGame(original); Save(); Render(); w.Close();
                 }); delete.Margin = new Thickness(12, 0, 0, 0); act.Children.Add(delete);
             }
             p.Children.Add(act);

@@ -67,7 +67,7 @@ namespace ObvoRia
             nameBox.IsEnabled = user.Mode == AccessMode.Online;
             if (user.Mode == AccessMode.Online)
             {
-                var saveName = Btn("บันทึกชื่อบนบัญชี", delegate { SaveDisplayName(nameBox.Text); }, true, "check");
+                var saveName = Btn("บันทึกชื่อบนบัญชี", delegate { CommitDisplayName(nameBox.Text); }, true, "check");
                 saveName.Margin = new Thickness(0, 12, 0, 0);
                 saveName.HorizontalAlignment = HorizontalAlignment.Left;
                 p.Children.Add(saveName);
@@ -131,12 +131,13 @@ namespace ObvoRia
             info.TextWrapping = TextWrapping.Wrap;
             p.Children.Add(info);
             if (!canSign) return;
+            if (publishingLauncher) p.Children.Add(TransferBox(null));
             var notes = Input(p, "มีอะไรใหม่ (ผู้ใช้จะเห็นข้อความนี้ตอนอัปเดต)", "", true);
             var go = Btn("เผยแพร่โปรแกรมเวอร์ชัน 1.5.0", delegate { PublishLauncher(notes.Text); }, true, "upload");
             go.Margin = new Thickness(0, 14, 0, 0);
             go.HorizontalAlignment = HorizontalAlignment.Left;
-            // Publishing the launcher is blocked while a game transfer runs.
-            go.IsEnabled = transferGame == null;
+            // Publishing the launcher is blocked while a game transfer or another publish runs.
+            go.IsEnabled = transferGame == null && !publishingLauncher;
             p.Children.Add(go);
         }
 
@@ -158,7 +159,7 @@ namespace ObvoRia
                 svc.Store.Clear();
                 if (user.Mode == AccessMode.Online)
                 {
-                    System.Threading.Tasks.Task.Run(() => svc.Logout(session));
+                    System.Threading.Tasks.Task.Run(() => svc.Revoke(session));
                 }
             }
 
@@ -208,7 +209,7 @@ namespace ObvoRia
             head.Children.Add(actions);
             if (DownloadsOnline)
             {
-                var check = Btn(releasesLoading ? "กำลังตรวจ…" : "ตรวจหาอัปเดต", delegate { LoadReleases(true); }, false, "refresh");
+                var check = Btn(releasesLoading ? "กำลังตรวจ…" : "ตรวจหาอัปเดต", delegate { LoadReleasesAsync(true); }, false, "refresh");
                 check.IsEnabled = !releasesLoading;
                 actions.Children.Add(check);
                 if (IsAdmin)
@@ -229,7 +230,7 @@ namespace ObvoRia
             {
                 var why = user.Mode == AccessMode.Offline
                     ? "ตอนนี้ใช้งานแบบออฟไลน์ เชื่อมต่อออนไลน์เพื่อดาวน์โหลดหรืออัปเดตเกม"
-                    : user.Mode == AccessMode.Unconfigured
+                    : user.Mode == AccessMode.LocalOnly
                         ? "ยังไม่ได้ตั้งค่าระบบบัญชีออนไลน์ ใช้ได้เฉพาะเกมที่อยู่ในเครื่อง"
                         : (downloads != null && downloads.Problem != null) ? downloads.Problem : "ยังไม่ได้ตั้งค่าเซิร์ฟเวอร์ดาวน์โหลด";
                 var notice = new StackPanel { Margin = new Thickness(18, 14, 18, 14) };
@@ -257,7 +258,7 @@ namespace ObvoRia
                 // The automatic load happens only when nothing is loaded, nothing is loading and
                 // no error is stored. A failed load is therefore not retried on every rebuild; the
                 // retry button forces it.
-                if (releases == null && !releasesLoading && releasesError == null) LoadReleases(false);
+                if (releases == null && !releasesLoading && releasesError == null) LoadReleasesAsync(false);
                 if (releasesError != null)
                 {
                     var p = new StackPanel { Margin = new Thickness(18, 14, 18, 14) };
@@ -265,7 +266,7 @@ namespace ObvoRia
                     var t = T(releasesError, 14, Muted, false);
                     t.TextWrapping = TextWrapping.Wrap;
                     p.Children.Add(t);
-                    var c = Btn("ลองอีกครั้ง", delegate { LoadReleases(true); }, false, "refresh");
+                    var c = Btn("ลองอีกครั้ง", delegate { LoadReleasesAsync(true); }, false, "refresh");
                     c.Margin = new Thickness(0, 12, 0, 0);
                     c.HorizontalAlignment = HorizontalAlignment.Left;
                     p.Children.Add(c);

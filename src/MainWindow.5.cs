@@ -17,78 +17,6 @@ using Microsoft.Win32;
 namespace ObvoRia {
 public partial class MainWindow : Window {
 
-  // ----- การดาวน์โหลดเกม (เฉพาะเซิร์ฟเวอร์) -----
-
-  async void LoadReleases(bool manual) {
-    await Task.Yield();   // ให้หน้าวาดก่อน ค่อยแตะเครือข่าย
-    // The page may have changed during the yield. Only the page that asked should get the list.
-    if (!Equals(content.Tag, Tag())) return;
-    var loaded = await downloads.List();
-    // Checked again after the await. A reply that arrives after the user leaves the page is
-    // dropped, and neither the list nor the error is touched.
-    if (!Equals(content.Tag, Tag())) return;
-    if (loaded == null) { releasesError = downloads.LastError; }
-    else { releases = loaded; releasesError = null; }
-  }
-
-  async void StartDownload(ReleaseInfo r) {
-    // transferGame allows one transfer at a time. It is non-null from here until the finally
-    // block, and PublishDialog refuses to start while it is set.
-    if (!DownloadsOnline || user.Session == null || transferGame != null) return;
-    var target = user.All.FirstOrDefault(g => g.Id == r.GameId);
-    if (target == null) return;
-    // กันทับเกมของผู้ใช้โดยไม่ตั้งใจ
-    if (target.Remote == null && Directory.Exists(Path.GetFullPath(target.Install))) {
-      MessageBox.Show(this, "มีเกมชื่อเดียวกันที่ติดตั้งเองอยู่แล้ว\nยกเลิกและเล่นเกมนั้นจากรายการของฉัน หรือจะเปลี่ยนชื่อเกมของฉันก่อนดาวน์โหลดรายการนี้");
-      return;
-    }
-    transferGame = r.GameId;
-    var statusText = T("กำลังเตรียม…", 14, Muted, false);
-    try {
-      if (Equals(content.Tag, Tag()))
-        Render(this, new MenuChange(Current.Text));   // โชว์สถานะคืบหน้าที่หน้า ดาวน์โหลด
-      // The Progress callback runs on the UI thread because it was created there. The percentage
-      // is shown only when the release reports a size above zero, so an unknown size never shows a
-      // misleading figure.
-      var res = await downloads.Download(r, user.Session.Token,
-        new InstallOptions(target.Install), new Progress<double>(p => {
-          // A progress tick must never end the download. If the text block has no parent element,
-          // the cast gives null and the exception is swallowed here.
-          try {
-            statusText.Text = "กำลังดาวน์โหลด " + r.AssetName + " ..."
-              + (r.SizeBytes > 0 ? "  •  " + Math.Round(p * 100) + "%" : "");
-            (statusText.Parent as FrameworkElement).InvalidateVisual();
-          } catch { }
-        }));
-      // A failed download clears the guard before the message box opens. That way the box, which
-      // waits for the user, does not block another attempt.
-      if (!res.Ok) { transferGame = null; MessageBox.Show(this, res.Error); return; }
-      // อัปเดตตัวบันทึก + แคช ให้หน้ารายการของฉันเห็นเวอร์ชันใหม่ออฟไลน์ได้ด้วย
-      var g = user.All.FirstOrDefault(x => x.Id == r.GameId);
-      // The game is looked up again because user.All may have changed during the download. The
-      // marker is written only after a successful download.
-      if (g != null) {
-        GameInstaller.WriteRemoteMarker(g, r, DateTime.UtcNow);
-        user.RememberGame(g);
-      }
-    } finally {
-      // This runs on success, failure and exception, so the page never stays stuck with a transfer
-      // in progress.
-      transferGame = null;
-      // ตกลงผล: อัปเดตตัวเลขดูแลอัปเดตในหน้าปัจจุบัน แล้ว render ใหม่
-      if (Equals(content.Tag, Tag())) {
-        List<ReleaseInfo> fresh = null;
-        // The list is fetched again even after a failure. If that fetch fails, the old list is
-        // kept rather than cleared.
-        try { fresh = await downloads.List(); } catch { }
-        if (fresh != null) releases = fresh;
-        // Reconcile runs only for a signed-in online account, with whichever list is current.
-        if (user.Mode == AccessMode.Online && user.Session != null) user.Reconcile(releases);
-        Render(this, new MenuChange(Current.Text));
-      }
-    }
-  }
-
   // ----------------- เผยแพร่เกม (แอดมินเท่านั้น) -----------------
 
   static string NextVersion(string v) {
@@ -153,65 +81,14 @@ public partial class MainWindow : Window {
       var version = fVersion.Text.Trim();
       var exeFile = fExe.Text.Trim();
       var notes = fNotes.Text.Trim();
+      // The dialog closes first, so its modal ShowDialog returns while the publish runs.
+      w.Close();
       StartPublish(id, title, price, version, exeFile, notes, g);
     }, true, "upload"));
     var cancel = Btn("ยกเลิก", () => w.Close()); cancel.Margin = new Thickness(12, 0, 0, 0);
     row.Children.Add(cancel);
     p.Children.Add(row);
     w.ShowDialog();
-  }
-
-  async void StartPublish(string id, string title, decimal price, string version, string exeFile,
-      string notes, Game local) {
-    // Surrounding quotes are stripped so a path pasted with quotes still resolves.
-    var exePath = exeFile.Trim().Trim('"');
-    if (!File.Exists(exePath)) {
-      // รองรับเผยแพร่โฟลเดอร์ไหนก็ได้ ไม่ต้องอาศัย Game.Executable ที่อาจหาย (เช่น เกมของแอดมินเอง)
-      await Dispatcher.InvokeAsync(new Action(() => {
-        Notify("ไม่พบไฟล์ .exe ที่ระบุ");
-      }));
-      return;
-    }
-    var cache = new ExtractionCache(DownloadService.AppBaseDir);
-    // The whole folder that holds the .exe is packed, not just the .exe itself. A null result
-    // means packing failed, and the reason is in cache.LastError.
-    var pack = await cache.PackAsync(Path.GetFullPath(exePath));
-    if (pack == null) {
-      await Dispatcher.InvokeAsync(new Action(() => {
-        Notify("บีบอัดไม่สำเร็จ (" + (cache.LastError ?? "อาจไม่มีพื้นที่ดิสก์") + ")");
-      }));
-      return;
-    }
-    // Entrypoint is just the file name, which is resolved inside the packed folder. ScreenshotUrls
-    // is never null, even when the local game has none.
-    var meta = new GameMetadata {
-      GameId = id, Title = title, Publisher = user.Session.Username,
-      Version = version, PriceThb = price, Entrypoint = Path.GetFileName(exePath),
-      ReleaseNotes = notes,
-      ScreenshotUrls = local != null ? (local.Screenshots ?? new string[0]) : new string[0]
-    };
-    var res = await downloads.Publish(meta, pack, user.Session.Token, null);
-    if (res != null && res.Ok) {
-      // Clearing the cached list makes the next visit to the page fetch the new version.
-      releases = null;
-      await Dispatcher.InvokeAsync(new Action(() => {
-        Notify("เผยแพร่ " + title + " v" + version + " เรียบร้อย");
-        // อัปเดต local เพื่อให้สตาร์ต/อัปเดตไปดูไฟล์จากเซิร์ฟเวอร์อัตโนมัติ
-        if (local != null) {
-          local.Title = title; local.Price = price;
-          user.RememberGame(local);
-        }
-        Render(this, new MenuChange("ของฉัน"));
-        // ปลดล็อกเกมให้ผู้ใช้ที่ติดตั้งอยู่เห็นเวอร์ชันใหม่ (ตอนนี้หน้า ของฉัน เห็นอัปเดตเอง)
-        foreach (var gg in user.All)
-          if (gg.Id == id) { GameInstaller.WriteRemoteMarker(gg, res.Latest); break; }
-        Load(MenuEntry.For("สำหรับแอดมิน"));
-      }));
-    } else {
-      await Dispatcher.InvokeAsync(new Action(() => {
-        Notify(res != null && res.Error.Contains("reached HTTPS") ? "สิทธิ์หมดอายุ ล็อกอินใหม่อีกครั้ง" : (res != null ? res.Error : "ไม่สำเร็จ"));
-      }));
-    }
   }
 
   // ----------------- สมาชิก ObvoRia (จ่ายครั้งเดียว ใช้ได้ทุกเกมในร้าน) -----------------
@@ -227,7 +104,7 @@ public partial class MainWindow : Window {
   Button GameAction(Game g) {
     bool launchable = !string.IsNullOrWhiteSpace(g.Executable)
       && File.Exists(FullFile(g.Executable));
-    if (launchable) return Btn("เล่นเกม", () => DoCachedLaunch(g), true, "play");
+    if (launchable) return Btn("เล่นเกม", () => Launch(g), true, "play");
     if (user.Mode == AccessMode.LocalOnly)
       return Btn("ยังไม่ได้ติดตั้ง", () => { Alert("เลือกไฟล์ .exe ของเกมในหน้าแก้ไขเกมก่อน"); }, false, "game");
     // เกมที่ยังไม่ได้ปลดล็อกสำหรับบัญชีนี้ → สมาชิก/แอดมิน/เกมฟรี ไปหน้าดาวน์โหลด, คนอื่นไปหน้าร้านค้าเพื่อสมัครสมาชิก
@@ -320,34 +197,6 @@ public partial class MainWindow : Window {
     return box;
   }
 
-  async void LoadMembership() {
-    await Task.Yield();
-    if (!Equals(content.Tag, Tag())) return;
-    if (user.Session == null || user.Mode != AccessMode.Online) return;
-    // The token and account are captured before the await, so the reply can be matched to the
-    // account that asked for it.
-    var token = user.Session.Token;
-    var account = user.Session.UserId;
-    // While this flag is set, MembershipBox does not start a second load. The early returns above
-    // never set it.
-    membershipLoading = true;
-    MembershipResult r;
-    try { r = await downloads.Membership(token); } catch { r = null; }
-    membershipLoading = false;
-    if (!Equals(content.Tag, Tag())) return;
-    // บัญชีอาจเปลี่ยน/ออกจากระบบระหว่างรอ — อย่าเอาผลของบัญชีเก่ามาโชว์ให้บัญชีใหม่
-    if (user.Session == null || user.Session.Token != token) return;
-    membershipFor = account;
-    // On failure, membership stays null and an error is set. MembershipBox then stops loading
-    // automatically until the retry button calls RefreshMembership.
-    if (r == null) membershipError = "ตรวจสถานะสมาชิกไม่สำเร็จ — ลองกดรีเฟรชอีกครั้ง";
-    else {
-      membership = r.Info ?? new MembershipInfo();
-      membershipError = r.Error;
-    }
-    if (Equals(content.Tag, Tag())) Render(this, new MenuChange(Current.Text));
-  }
-
   /// <summary>บังคับตรวจสมาชิกใหม่ (หลังชำระเงินเสร็จ / ผู้ดูแลเปลี่ยนสิทธิ์)</summary>
   void RefreshMembership() {
     // Releases are cleared along with membership, so both lists are fetched again.
@@ -356,7 +205,7 @@ public partial class MainWindow : Window {
   }
 
   /// <summary>การ์ดสถานะสมาชิกในหน้าดาวน์โหลด — ผูกกับบัญชีที่เข้าสู่ระบบเสมอ (กัน async ของบัญชีเก่า)</summary>
-  UIElement MembershipBox() {
+  FrameworkElement MembershipBox() {
     // A null account (signed out) also counts as a switch, and it clears any state left from the
     // previous account.
     var account = user.Session != null ? user.Session.UserId : null;
@@ -509,8 +358,8 @@ public partial class MainWindow : Window {
     var row = Row();
     row.Margin = new Thickness(0, 18, 0, 0);
     ui.OpenWeb = Btn("เปิด QR ในเบราว์เซอร์", () => {
-      if (!string.IsNullOrEmpty(ui.PhotoNote))
-        try { Process.Start(new ProcessStartInfo(ui.PhotoNote) { UseShellExecute = true }); } catch { }
+      if (ui.Start != null && !string.IsNullOrEmpty(ui.Start.HostedUrl))
+        try { Process.Start(new ProcessStartInfo(ui.Start.HostedUrl) { UseShellExecute = true }); } catch { }
     }, false, "image");
     ui.OpenWeb.Visibility = Visibility.Collapsed;   // โชว์เมื่อบริการคืน photoUrl แล้วเท่านั้น
     ui.OpenWeb.Margin = new Thickness(0, 0, 12, 0);
@@ -518,63 +367,13 @@ public partial class MainWindow : Window {
     row.Children.Add(Btn("ปิด", () => w.Close(), false, "close"));
     p.Children.Add(row);
     // Every await in RunPayment checks Closed, so closing the window stops polling and UI updates.
-    w.Closed += (s, e) => ui.Closed = true;
+    // Closing before the payment is settled cancels that QR on the server.
+    w.Closed += (s, e) => {
+      ui.Closed = true;
+      if (ui.Start != null && !ui.Done) CancelPayment(ui.Start.PaymentId);
+    };
     w.Show();
     RunPayment(ui);
-  }
-
-  /// <summary>คุยกับผู้ให้บริการชำระเงิน (ผ่านเซิร์ฟเวอร์ร้าน) ให้สถานะสดขึ้นหน้าต่าง — ไม่แช่แข็ง UI</summary>
-  async void RunPayment(PayUi ui) {
-    try {
-      // อ่านค่าจาก session ใน WPF thread ก่อน
-      var sessionTok = user.Session != null ? user.Session.Token : DownloadsOnline ? "" : "";
-      var r = await downloads.PaymentQr("membership", sessionTok, ui.Plan);
-      if (ui.Closed) return;
-      // A refused request closes the window first, then shows the server's message.
-      if (r.ok != 1) { await ui.W.Dispatcher.InvokeAsync(new Action(() => { ui.W.Close(); Alert(r.text); })); return; }
-      ui.W.Dispatcher.Invoke(new Action(() => {
-        ui.Qr.Source = PngImage(Convert.FromBase64String(r.qr ?? ""));
-        ui.Status.Text = "ยอด " + r.amount + "  •  สแกนจ่าย แล้วรอจบ";
-        ui.PhotoNote = r.photo;
-        // Any provider value other than 1 shows the test-mode warning.
-        if (r.provider != 1) ui.TestNote.Visibility = Visibility.Visible;   // โหมดทดสอบ → เตือน
-        if (!string.IsNullOrEmpty(ui.PhotoNote)) {
-          ui.OpenWeb.Visibility = Visibility.Visible;
-        }
-      }));
-      bool done = false;
-      PaymentResult paid = null;
-      // The limit is 180 polls every 5 seconds, which is 900 seconds, matching the 15 minutes the
-      // QR is said to last. The loop ends early once the payment is confirmed or the window is
-      // closed.
-      for (int i = 0; i < 180 && !done && !ui.Closed; i++) {
-        await Task.Delay(5000);
-        var st = await downloads.PaymentStatus(r.id, sessionTok);
-        if (ui.Closed) return;
-        if (st.ok == 1) { done = true; paid = st; }
-        // The remaining time is counted from this poll. At i = 0 it shows 900 seconds, and at i =
-        // 179 it shows 5 seconds.
-        var countMsg = "เหลือเวลา " + ((180 - i) * 5) + " วินาที";
-        await ui.W.Dispatcher.InvokeAsync(new Action(() => ui.Countdown.Text = countMsg));
-      }
-      if (ui.Closed) return;
-      if (done) {
-        // A confirmed payment is handled on the window's UI thread.
-        await ui.W.Dispatcher.InvokeAsync(new Action(() => OnPaid(ui, paid)));
-      } else {
-        await ui.W.Dispatcher.InvokeAsync(new Action(() => {
-          ui.Countdown.Text = "";
-          ui.Status.Text = "หมดเวลา — ยังไม่ได้ชำระ (ปิดแล้วเปิดหน้านี้ใหม่เพื่อขอ QR ใหม่)";
-          ui.Status.Foreground = Muted;
-        }));
-      }
-    } catch (Exception ex) {
-      // Any failure, whether in the QR request, the image decode or polling, ends the loop. The
-      // message is shown in the status line, and no retry is made.
-      if (ui.Closed) return;
-      var exMsg = "กำลังเชื่อม… " + ex.Message;
-      await ui.W.Dispatcher.InvokeAsync(new Action(() => ui.Status.Text = exMsg));
-    }
   }
 
   void OnPaid(PayUi ui, PaymentResult r) {
@@ -586,13 +385,6 @@ public partial class MainWindow : Window {
     Notify("ชำระเงินสำเร็จ • สมาชิกใช้งานได้แล้ว");
     // The store's own status is fetched again so the new expiry date shows on every page.
     RefreshMembership();
-  }
-
-  async void CancelPayment(string paymentId) {
-    // Without a session there is no token, so nothing is sent. Errors from the cancel call are
-    // swallowed.
-    if (user.Session == null) return;
-    try { await downloads.PaymentCancel(paymentId, user.Session.Token); } catch { }
   }
 
   /// <summary>
@@ -617,48 +409,6 @@ public partial class MainWindow : Window {
     p.Children.Add(row);
   }
 
-  async void AdminGrant(string email, string daysText, string note) {
-    int days;
-    if (email.Length == 0) { Alert("ใส่อีเมลบัญชีก่อน"); return; }
-    // The 1–366 range is enforced here, before the confirmation prompt and the network call.
-    if (!int.TryParse(daysText, out days) || days < 1 || days > 366) { Alert("จำนวนวัน 1–366"); return; }
-    if (!Confirm("มอบสมาชิก " + days + " วัน ให้ " + email + " ?")) return;
-    try {
-      var r = await downloads.MembershipGrant(email, days, user.Session.Token, note);
-      if (r.ok == 1) {
-        Alert("มอบสมาชิกให้ " + r.email + " แล้ว • ใช้ได้ถึง " + (r.until.HasValue ? new MembershipInfo { Until = r.until }.UntilText : "-"));
-        // Membership is reloaded after a grant because the admin may have granted it to their own
-        // account.
-        RefreshMembership();
-      } else Alert(r.text);
-    } catch (Exception ex) { Alert("มอบสมาชิกไม่สำเร็จ: " + ex.Message); }
-  }
-
-  async void AdminRevoke(string email, string note) {
-    if (email.Length == 0) { Alert("ใส่อีเมลบัญชีก่อน"); return; }
-    if (!Confirm("ยกเลิกสมาชิกของ " + email + " ?")) return;
-    try {
-      var r = await downloads.MembershipRevoke(email, user.Session.Token, note);
-      if (r.ok == 1) { Alert("ยกเลิกสมาชิกของ " + r.email + " แล้ว"); RefreshMembership(); }
-      else Alert(r.text);
-    } catch (Exception ex) { Alert("ยกเลิกสมาชิกไม่สำเร็จ: " + ex.Message); }
-  }
-
-  async void AdminInitKeys() {
-    // Nothing is sent unless the admin confirms. On success the server returns the new key
-    // generation number, which is shown to the admin.
-    if (!Confirm("สร้างคู่กุญแจเผยแพร่ (ลายน้ำไฟล์เงียบ) ไหม?\n" +
-      "ความหมาย: ไฟล์อัปเดตที่แอบแก้ในโฟลเดอร์แอป จะเล่นไม่ติด (แอป=โหลด→เปรียบเทียบ→เล่น)\n" +
-      "ต้องสำรองคู่กุญแจ + ไฟล์ผู้รับรอง ที่เซิร์ฟเวอร์ไว้ เพราะแอปเก่าทั้งหมด\n" +
-      "ที่ยัง/จะรุ่มตรวจกับไฟล์นั้นไม่ได้อีก — แม้ก็คนเดียวกัน")) return;
-    try {
-      var r = await downloads.AdminInitKeys(user.Session.Token);
-      if (r.ok == 1) Alert("สร้างคู่ใหม่แล้ว • รุ่น " + r.generation
-        + "\nแตะ 'ปรับปรุงไฟล์เกม' ต่อให้ได้ลายน้ำ แล้วเผยแพร่ใหม่ทุกเกม"
-        + "\nสำคัญ: สำรองกุญแจ + .cer ที่เซิร์ฟเวอร์ ไม่งั้นกู้ย้อนไม่ได้");
-      else Alert(r.text);
-    } catch (Exception ex) { Alert("สร้างคู่กุญแจไม่สำเร็จ: " + ex.Message); }
-  }
 }
 
 }

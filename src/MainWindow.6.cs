@@ -144,6 +144,129 @@ namespace ObvoRia
             finally { adminUsersLoading = false; }
             if (page == AdminPageName) Render();
         }
+        // หน้าหลังบ้าน (แอดมินออนไลน์เท่านั้น): ภาพรวม / ผู้ใช้และสมาชิก / เกมและอัปเดต
+        void AdminPage()
+        {
+            // Anyone else who reaches the page goes back to the home page.
+            if (!IsAdmin) { Go("หน้าแรก"); return; }
+            content.Children.Add(T("หลังบ้าน", 30, null, true));
+            var tabs = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 14, 0, 18) };
+            foreach (var name in new[] { "ภาพรวม", "ผู้ใช้และสมาชิก", "เกมและอัปเดต" })
+            {
+                string tab = name;
+                var b = Btn(tab, () => { adminTab = tab; Render(); }, tab == adminTab);
+                b.Margin = new Thickness(0, 0, 10, 0);
+                tabs.Children.Add(b);
+            }
+            content.Children.Add(tabs);
+            var p = new StackPanel { MaxWidth = 900, HorizontalAlignment = HorizontalAlignment.Left };
+            content.Children.Add(p);
+            if (adminTab == "ผู้ใช้และสมาชิก")
+            {
+                AdminMembershipTools(p);
+                Rule(p);
+                p.Children.Add(T("ผู้ใช้", 23, null, true));
+                DrawAdminSearch(p);
+                if (adminUsers == null && !adminUsersLoading && adminUsersError == null) LoadAdminUsers();
+                if (adminUsersError != null) p.Children.Add(T(adminUsersError, 15, Ui.ErrorText));
+                else if (adminUsers == null) p.Children.Add(T("กำลังโหลดรายชื่อผู้ใช้…", 15, Muted));
+                else foreach (var u in adminUsers) p.Children.Add(AdminUserRow(u));
+            }
+            else if (adminTab == "เกมและอัปเดต")
+            {
+                p.Children.Add(T("เกมบนเซิร์ฟเวอร์", 23, null, true));
+                if (releases == null && !releasesLoading && releasesError == null) LoadReleasesAsync(false);
+                if (releasesError != null) p.Children.Add(T(releasesError, 15, Ui.ErrorText));
+                else if (releases == null) p.Children.Add(T("กำลังตรวจรายการเกมบนเซิร์ฟเวอร์…", 15, Muted));
+                else foreach (var r in releases) p.Children.Add(ReleaseRow(r));
+                Rule(p);
+                p.Children.Add(T("ระบบตั๋วเปิดเกม", 23, null, true));
+                var keys = Btn("เตรียมระบบตั๋ว / ดูกุญแจสาธารณะ", ShowLaunchKeySetup, false, "shield");
+                keys.Margin = new Thickness(0, 12, 0, 0);
+                keys.HorizontalAlignment = HorizontalAlignment.Left;
+                p.Children.Add(keys);
+                AdminLauncherTools(p);
+            }
+            else
+            {
+                if (adminOverview == null && !adminLoading && adminError == null) LoadAdminOverview();
+                if (adminError != null) { p.Children.Add(T(adminError, 15, Ui.ErrorText)); return; }
+                if (adminOverview == null) { p.Children.Add(T("กำลังโหลดข้อมูลหลังบ้าน…", 15, Muted)); return; }
+                var o = adminOverview;
+                var stats = new System.Windows.Controls.Primitives.UniformGrid { Columns = 4 };
+                foreach (var kv in new[] {
+                    new[] { "รายได้เดือนนี้", Money(o.RevenueMonth / 100m) }, new[] { "รายได้ทั้งหมด", Money(o.RevenueTotal / 100m) },
+                    new[] { "ชำระเดือนนี้", o.PaidMonth + " รายการ" }, new[] { "รอชำระตอนนี้", o.PendingNow + " รายการ" },
+                    new[] { "สมาชิกที่ใช้งานอยู่", o.MembersActive + " คน" }, new[] { "ผู้ใช้ทั้งหมด", o.UsersTotal + " คน" },
+                    new[] { "ผู้ใช้ใหม่เดือนนี้", o.UsersMonth + " คน" }, new[] { "แอดมิน / กำลังไลฟ์", o.Admins + " / " + o.LiveNow } })
+                {
+                    var cell = new StackPanel { Margin = new Thickness(16, 12, 16, 12) };
+                    cell.Children.Add(T(kv[0], 13, Muted));
+                    cell.Children.Add(T(kv[1], 22, Orange, true));
+                    var box = Box(cell, null, 12);
+                    box.Margin = new Thickness(0, 0, 10, 10);
+                    stats.Children.Add(box);
+                }
+                p.Children.Add(stats);
+                var head = T("การชำระเงินล่าสุด", 23, null, true);
+                head.Margin = new Thickness(0, 14, 0, 8);
+                p.Children.Add(head);
+                if (adminPayments == null || adminPayments.Count == 0) p.Children.Add(T("ยังไม่มีรายการชำระเงิน", 15, Muted));
+                else foreach (var x in adminPayments)
+                {
+                    var row = new Grid { Margin = new Thickness(16, 10, 16, 10) };
+                    row.ColumnDefinitions.Add(new ColumnDefinition());
+                    row.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
+                    var who = new StackPanel();
+                    who.Children.Add(T(x.Email, 15, null, true));
+                    who.Children.Add(T(Money(x.AmountSatang / 100m) + " • " + x.Days + " วัน • " + (x.CreatedAt.HasValue ? x.CreatedAt.Value.ToLocalTime().ToString("d MMM yyyy HH:mm", Th) : "-"), 13, Muted));
+                    row.Children.Add(who);
+                    string st = (x.Status ?? "").ToLowerInvariant();
+                    var status = T(st == "succeeded" ? "ชำระแล้ว" : st == "pending" ? "รอชำระ" : st == "failed" ? "ไม่สำเร็จ" : x.Status, 14, st == "succeeded" ? Ui.OkText : Muted, true);
+                    Grid.SetColumn(status, 1);
+                    row.Children.Add(status);
+                    var box = Box(row, null, 10);
+                    box.Margin = new Thickness(0, 0, 0, 8);
+                    p.Children.Add(box);
+                }
+            }
+        }
+
+        FrameworkElement AdminUserRow(AdminUser u)
+        {
+            var row = new Grid { Margin = new Thickness(16, 12, 16, 12) };
+            row.ColumnDefinitions.Add(new ColumnDefinition());
+            row.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
+            var info = new StackPanel();
+            info.Children.Add(T(u.Email, 16, null, true));
+            info.Children.Add(T(u.DisplayName + " • ID " + u.AccountNo + (u.IsAdmin ? " • แอดมิน" : ""), 13, Muted));
+            info.Children.Add(T(u.MemberUntil.HasValue ? "สมาชิกถึง " + new MembershipInfo { Until = u.MemberUntil }.UntilText : "ยังไม่เป็นสมาชิก", 13, u.MemberUntil.HasValue ? Ui.OkText : Muted));
+            if (u.LiveHidden) info.Children.Add(T("ถูกซ่อนจากรายการไลฟ์", 13, Ui.ErrorText));
+            row.Children.Add(info);
+            var acts = new StackPanel { Orientation = Orientation.Horizontal, VerticalAlignment = VerticalAlignment.Center };
+            acts.Children.Add(Btn("+30 วัน", () => AdminGrantUser(u, 30), false, "star"));
+            var role = Btn(u.IsAdmin ? "ถอดแอดมิน" : "ตั้งเป็นแอดมิน", () => AdminSetRole(u, u.IsAdmin ? "user" : "admin"), false, "shield");
+            role.Margin = new Thickness(8, 0, 0, 0);
+            acts.Children.Add(role);
+            if (u.LiveHidden)
+            {
+                var unhide = Btn("เลิกซ่อนไลฟ์", () => AdminUnhide(u), false, "refresh");
+                unhide.Margin = new Thickness(8, 0, 0, 0);
+                acts.Children.Add(unhide);
+            }
+            Grid.SetColumn(acts, 1);
+            row.Children.Add(acts);
+            var box = Box(row, null, 12);
+            box.Margin = new Thickness(0, 10, 0, 0);
+            return box;
+        }
+
+        // หลังมอบสมาชิก / เปลี่ยนสิทธิ์ / เลิกซ่อน — โหลดรายชื่อผู้ใช้ใหม่
+        void RefreshUsersSoon()
+        {
+            LoadAdminUsers();
+        }
+
         void DrawAdminSearch(StackPanel col)
         {
             var row = new Grid();
@@ -158,7 +281,7 @@ namespace ObvoRia
             if (!string.IsNullOrEmpty(adminQuery)) box.Text = adminQuery;
             // Enter and the search button do the same thing: they clear the list so Render shows
             // the loading state, then start the load.
-            box.KeyDown += (o, e) => { if (e.Key == Key.Return) { adminQuery = box.Text.Trim(); adminUsers = null; LoadAdminUsers(); Render(); } };
+            box.KeyDown += (o, e) => { if (e.Key == System.Windows.Input.Key.Return) { adminQuery = box.Text.Trim(); adminUsers = null; LoadAdminUsers(); Render(); } };
             row.Children.Add(box);
             var go = Btn("ค้นหา", () => { adminQuery = box.Text.Trim(); adminUsers = null; LoadAdminUsers(); Render(); }, true);
             go.Width = 110; go.Margin = new Thickness(12, 0, 0, 0);
@@ -241,59 +364,6 @@ namespace ObvoRia
             catch (Exception e) { liveError = "โหลดรายการไลฟ์ไม่สำเร็จ: " + e.Message; }
             finally { liveLoading = false; }
             DrawLive();
-        }
-        Grid LiveRow(LiveStreamer x)
-        {
-            // Follow state is read once when the row is built; the button label changes only when
-            // the row is rebuilt.
-            bool followed = Follows(x.UserId);
-            var g = new Grid { Background = Brushes.Transparent, Cursor = Cursors.Hand };
-            g.MouseEnter += (o, e) => g.Background = Ui.B("#161616");
-            g.MouseLeave += (o, e) => g.Background = Brushes.Transparent;
-            // Clicks that start inside a button are ignored, so Follow or Hide do not also open
-            // the stream.
-            g.MouseLeftButtonUp += (o, e) => { if (e.OriginalSource is FrameworkElement && IsInsideButton((DependencyObject)e.OriginalSource)) return; OpenLive(x); };
-            g.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
-            g.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
-            var mid = new StackPanel { Margin = new Thickness(0, 12, 16, 12) };
-            var handleRow = new StackPanel { Orientation = Orientation.Horizontal };
-            var handle = new TextBlock { Text = x.Handle, FontSize = 18, FontWeight = FontWeights.Bold, Foreground = White, VerticalAlignment = VerticalAlignment.Center };
-            handleRow.Children.Add(handle);
-            handleRow.Children.Add(Txt("  " + GameName(x.GameId), 16, Ui.B("#FFC45E")));
-            handleRow.Children.Add(Ui.Soon("ส้ม = หมวดเกม — แยกจากสีของเรา"));
-            mid.Children.Add(handleRow);
-            mid.Children.Add(Txt(x.Title == "" ? "กำลังไลฟ์" : x.Title, 14, LiveMuted));
-            // Zero viewers is shown as "just started" rather than as a count of 0.
-            string viewers = x.Viewers == 0 ? "เพิ่งเริ่ม" : x.Viewers + " คนกำลังดู";
-            // Any platform other than "FB" gets the YouTube text; the separator is left out when
-            // Since is empty.
-            string live = x.Platform == "FB"
-                ? "ไลฟ์บน Facebook • " + viewers + (x.Since == "" ? "" : " • ") + x.Since
-                : "ไลฟ์บน YouTube • ยังไม่เล่นในแอป (เอาโค้ดไปแลก แล้วกดเล่น = เรียก Media Foundation ของ Windows)";
-            mid.Children.Add(Txt(live, 12, LiveMuted, new Thickness(0, 4, 0, 0)));
-            Grid.SetColumn(mid, 0); g.Children.Add(mid);
-            var acts = new StackPanel { Orientation = Orientation.Horizontal, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(0, 0, 12, 0) };
-            var follow = new Button
-            {
-                Content = followed ? "✓ ติดตาม" : "+ ติดตาม",
-                Style = (Style)(followed ? FindResource("GhostButton") : FindResource("PrimaryButton")),
-                Padding = new Thickness(14, 8, 14, 8), Margin = new Thickness(0, 0, 6, 0), Width = 110
-            };
-            follow.Click += (o, e) => { e.Handled = true; ToggleFollow(x); };
-            acts.Children.Add(follow);
-            if (IsAdmin)
-            {
-                var hide = new Button
-                {
-                    Content = "ซ่อน", ToolTip = "ถอดออกจากรายการนี้ + ตัดถาวร ตราบที่บัญชีนี้ยังสตรีม",
-                    Style = (Style)FindResource("GhostButton"), Padding = new Thickness(12, 6, 12, 6),
-                    FontSize = 12, MaxWidth = 30, VerticalAlignment = VerticalAlignment.Center
-                };
-                hide.Click += (o, e) => { e.Handled = true; HideStreamer(x); };
-                acts.Children.Add(hide);
-            }
-            Grid.SetColumn(acts, 1); g.Children.Add(acts);
-            return g;
         }
     }
 }

@@ -13,7 +13,7 @@ namespace ObvoRia
 {
     public partial class MainWindow : Window
     {
-        async void CommitDisplayName(Center host, string name)
+        async void CommitDisplayName(string name)
         {
             string bad = LoginService.CheckDisplayName(name);
             if (bad != null) { Alert(bad); return; }
@@ -23,7 +23,7 @@ namespace ObvoRia
             AuthSession s = user.Session;
             LoginService svc = login;
             Notify("กำลังบันทึกชื่อบนบัญชี…");
-            try { await Task.Run(() => svc.SetDisplayName(s, name)); }
+            try { await Task.Run(() => svc.UpdateDisplayName(s, name)); }
             catch (AuthException ax) { Notify(StatusText()); Alert(ax.Message); return; }
             catch (Exception ex) { Notify(StatusText()); Alert("บันทึกชื่อไม่ได้: " + ex.Message); return; }
             // Sync the local display name (remembered metadata) + refresh the chrome.
@@ -169,70 +169,39 @@ namespace ObvoRia
             Render();
         }
 
-        void PublishDialog(Game g, ReleaseInfo current)
+        /// <summary>Publish the running launcher to every user (admin tool), signed with this device's release key.</summary>
+        async void PublishLauncher(string notes)
         {
-            bool isNew = g == null;
-            Window w = DialogShell(isNew ? "เผยแพร่เกมใหม่" : (current != null ? "เผยแพร่เวอร์ชันใหม่" : "เผยแพร่เกม"),
-                isNew ? "อัปโหลดไฟล์เกมจากที่ตั้งไว้ ไปที่เซิร์ฟเวอร์ — งานโอนที่ถูกขัดจังหวะแล้วเลือกไฟล์เดิม แอปจะทำต่อให้"
-                      : (current != null ? "เผยแพร่ " + current.Title + " เวอร์ชัน " + current.Version + " เวอร์ชันเดิมจะถูกเก็บไว้สำหรับขาดทอน" : ""));
-            // The id can be edited only for a new game. An existing game keeps the id it is stored
-            // under.
-            TextBox id = new TextBox { Text = ValueOrEmpty(g != null ? g.Id : null), IsEnabled = isNew, Width = 200, HorizontalAlignment = HorizontalAlignment.Left };
-            TextBox title = new TextBox { Text = ValueOrEmpty(g != null ? g.Title : null), Width = 200, HorizontalAlignment = HorizontalAlignment.Left };
-            // The price is written in invariant culture so it parses back under the same culture
-            // when saved.
-            TextBox price = new TextBox { Text = g != null ? g.Price.ToString(CultureInfo.InvariantCulture) : "0", Width = 100, HorizontalAlignment = HorizontalAlignment.Left };
-            TextBox version = new TextBox { Text = ValueOrEmpty(current != null ? current.Version : null), Width = 120, HorizontalAlignment = HorizontalAlignment.Left };
-            // The placeholder text is not an existing file, so saving fails until a file is
-            // picked.
-            TextBox exe = new TextBox { IsReadOnly = true, Width = 280, Text = "เลือกไฟล์ .exe…" };
-            TextBox notes = new TextBox { Text = ValueOrEmpty(current != null ? current.Notes : null), Width = 280, HorizontalAlignment = HorizontalAlignment.Left };
-            dialogHost.Children.Add(PlayCard(g));
-            StackPanel form = new StackPanel();
-            form.Children.Add(FieldRow("รหัสเกม (a-z 0-9 . _ -)", id));
-            form.Children.Add(FieldRow("ชื่อเกม", title));
-            form.Children.Add(FieldRow("ราคา (บาท · 0 = ฟรี)", price));
-            form.Children.Add(FieldRow("เวอร์ชัน (เช่น 1.4.1)", version));
-            form.Children.Add(FieldRow("ไฟล์เกม (.exe)", exe));
-            form.Children.Add(FieldRow("หมายเหตุเวอร์ชัน (เห็นบนหน้าเกม)", notes));
-            dialogHost.Children.Add(form);
-            Button pick = new Button { Content = "เลือกไฟล์ .exe…", Width = 160 };
-            pick.Click += delegate { Microsoft.Win32.OpenFileDialog dlg = new Microsoft.Win32.OpenFileDialog { Filter = "ไฟล์เกม (*.exe)|*.exe", Title = "เลือกไฟล์เกมหลัก" }; if (dlg.ShowDialog() == true) exe.Text = dlg.FileName; };
-            Button save = new Button { Content = "ต่อไป", Style = PrimaryButtonStyle, Width = 120 };
-            save.Click += delegate
+            if (transferGame != null || publishingLauncher) { Alert("รอให้งานที่กำลังทำอยู่เสร็จก่อน"); return; }
+            string exe;
+            try { exe = LauncherUpdater.CurrentExe(); }
+            catch (Exception ex) { Alert("หาไฟล์โปรแกรมไม่พบ: " + ex.Message); return; }
+            // publishingLauncher holds off launcher updates while the upload runs; the progress
+            // goes through the same transfer fields as StartPublish.
+            publishingLauncher = true; transferTitle = "ObvoRia Store " + AppInfo.Version;
+            transferState = new TransferProgress { Phase = "กำลังเตรียมไฟล์" };
+            transferCts = new System.Threading.CancellationTokenSource();
+            Render();
+            AuthSession s = user.Session; var ds = downloads; System.Threading.CancellationToken ct = transferCts.Token;
+            LauncherRelease result = null; string error = null; bool cancelled = false;
+            try { result = await Task.Run(() => ds.PublishLauncher(s, exe, AppInfo.Version, notes, LauncherUpdater.SignWithStoredKey, ReportTransfer, ct)); }
+            catch (OperationCanceledException) { cancelled = true; }
+            catch (AuthException ax) { error = ax.Message; }
+            catch (Exception ex) { error = "เผยแพร่โปรแกรมไม่สำเร็จ: " + ex.Message; }
+            publishingLauncher = false; transferState = null; transferCts = null; transferBar = null; transferText = null;
+            if (result != null)
             {
-                string idv = id.Text.Trim();
-                if (!DownloadService.IdRe.IsMatch(idv)) { Alert("รหัสเกมใช้ได้เฉพาะ a-z 0-9 . _ - (ตัวพิมพ์เล็ก ยาวไม่เกิน 64)"); return; }
-                if (string.IsNullOrWhiteSpace(title.Text) || title.Text.Trim().Length > 80) { Alert("กรุณาใส่ชื่อเกม (ไม่เกิน 80 ตัวอักษร)"); return; }
-                decimal p; if (!decimal.TryParse(price.Text.Trim(), NumberStyles.Number, CultureInfo.InvariantCulture, out p) || p < 0) { Alert("กรุณาใส่ราคาเป็นตัวเลขตั้งแต่ 0 ขึ้นไป"); return; }
-                string v = version.Text.Trim();
-                if (!DownloadService.VersionRe.IsMatch(v)) { Alert("เวอร์ชันใช้ได้เฉพาะ A-Z a-z 0-9 . _ - เช่น 1.0.9"); return; }
-                string exeFile = exe.Text.Trim();
-                if (!File.Exists(exeFile) || !Path.GetExtension(exeFile).Equals(".exe", StringComparison.OrdinalIgnoreCase)) { Alert("กรุณาเลือกไฟล์ .exe ของเกม"); return; }
-                if (isNew && (releases ?? new List<ReleaseInfo>()).Any(x => x.GameId == idv)) { Alert("มีเกมรหัสนี้บนเซิร์ฟเวอร์แล้ว ใช้ปุ่ม เผยแพร่เวอร์ชันใหม่ ที่แถวของเกมนั้นแทน"); return; }
-                // Re-publishing the current version number replaces its files, so the user must
-                // confirm first.
-                if (current != null && current.Version == v && MessageBox.Show(w, "เวอร์ชัน " + v + " เป็นเวอร์ชันปัจจุบันอยู่แล้ว ต้องการแทนที่ไฟล์เดิม?", "ObvoRia Store", MessageBoxButton.YesNo, MessageBoxImage.Question) != MessageBoxResult.Yes) return;
-                string dir = Path.GetDirectoryName(Path.GetFullPath(exeFile));
-                // Every file in the executable's folder is uploaded, so the folder and details are
-                // shown for confirmation.
-                if (MessageBox.Show(w, "เผยแพร่ไฟล์ทั้งหมดในโฟลเดอร์นี้:\n" + dir + "\n\nเกม: " + title.Text.Trim() + " (" + idv + ")\nเวอร์ชัน: " + v + "\nราคา: " + (p == 0 ? "ฟรี" : Money(p)) + "\n\nตรวจก่อนว่าไม่มีไฟล์ส่วนตัว เช่น key หรือรหัสผ่าน อยู่ในโฟลเดอร์", "ยืนยันการเผยแพร่", MessageBoxButton.YesNo, MessageBoxImage.Question) != MessageBoxResult.Yes) return;
-                // The dialog closes before the publish starts so that the modal ShowDialog
-                // returns.
-                w.Close();
-                StartPublish(idv, title.Text.Trim(), p, v, exeFile, notes.Text.Trim(), g);
-            };
-            Button cancel = new Button { Content = "ยกเลิก", Width = 120 };
-            cancel.Click += delegate { w.Close(); };
-            StackPanel row = new StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal };
-            row.Children.Add(pick); row.Children.Add(Spacer()); row.Children.Add(cancel); row.Children.Add(Spacer()); row.Children.Add(save);
-            dialogHost.Children.Add(row);
-            w.ShowDialog();
+                Notify("เผยแพร่ ObvoRia Store " + result.Version + " แล้ว (" + Size(result.Size) + ")");
+                Alert("เผยแพร่ ObvoRia Store " + result.Version + " แล้ว • ผู้ใช้จะได้รับอัปเดตเมื่อเปิดโปรแกรม");
+            }
+            else if (cancelled) Notify("ยกเลิกการเผยแพร่โปรแกรมแล้ว");
+            else { Notify(StatusText()); Alert(error); }
+            Render();
         }
 
         void SubscribeWithPlan(string plan)
         {
-            if (!DownloadsOnline) { Alert(user.Mode == AccessMode.NotConfigured ? "ยังไม่ได้ตั้งค่าระบบบัญชีออนไลน์" : "ต้องเข้าสู่ระบบแบบออนไลน์ก่อนจึงสมัครสมาชิกได้"); return; }
+            if (!DownloadsOnline) { Alert(user.Mode == AccessMode.LocalOnly ? "ยังไม่ได้ตั้งค่าระบบบัญชีออนไลน์" : "ต้องเข้าสู่ระบบแบบออนไลน์ก่อนจึงสมัครสมาชิกได้"); return; }
             // Administrators can already play every game, so they are not offered a subscription.
             if (membership != null && membership.IsAdmin) { Alert("บัญชีแอดมินเล่นได้ทุกเกมอยู่แล้ว"); return; }
             SubscribeDialog(plan);

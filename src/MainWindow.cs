@@ -17,6 +17,68 @@ using Microsoft.Win32;
 
 namespace ObvoRia {
     public partial class MainWindow : Window {
+        private StoreData data;
+        private string dataFile;
+        private bool dataLoadFailed;
+        private readonly string baseDir = Ui.BaseDir;
+        private UserContext user;
+        private LoginService login;
+        private DownloadService downloads;
+        private StoreOnline online;
+        private bool testing, uiTesting;
+        private string lastAlert = "";
+        private bool? fq;
+
+        private string page = "หน้าแรก";
+        private string query = "";
+        private readonly List<string> history = new List<string>();
+        private int historyIndex = -1;
+        private int heroIndex;
+        private Grid shell;
+        private StackPanel nav;
+        private Border profile;
+        private TextBox search;
+        private StackPanel content, friends;
+        private TextBlock toast, cartLabel;
+
+        private string transferGame, transferTitle;
+        private TransferProgress transferState;
+        private System.Threading.CancellationTokenSource transferCts;
+        private ProgressBar transferBar;
+        private TextBlock transferText;
+        private bool publishingLauncher;
+        private List<ReleaseInfo> releases;
+        private bool releasesLoading;
+        private string releasesError;
+
+        private MembershipInfo membership;
+        private bool membershipLoading;
+        private string membershipError, membershipFor;
+        private PayUi payUi;
+        private int payPollMs = 5000;
+        private Action<ProcessStartInfo> startProcess = StartProcess;
+
+        private List<LiveStreamer> liveList;
+        private bool liveLoading;
+        private string liveError;
+        private bool liveFollowTab, liveExpanded;
+        private System.Windows.Threading.DispatcherTimer liveTimer;
+        private LiveWatcher liveWatcher;
+        private string liveWatchGame;
+        private readonly Dictionary<string, ImageSource> avatarCache = new Dictionary<string, ImageSource>();
+        private readonly HashSet<string> avatarLoading = new HashSet<string>();
+
+        private const string AdminPageName = "หลังบ้าน";
+        private string adminTab = "ภาพรวม";
+        private bool adminLoading;
+        private string adminError;
+        private AdminOverview adminOverview;
+        private List<AdminPayment> adminPayments;
+        private List<AdminUser> adminUsers;
+        private bool adminUsersLoading;
+        private string adminUsersError;
+        private string adminQuery = "";
+
         public bool? NextLogin { get { return fq; } private set { fq = value; } }
 
         private string Key { get { return user.StateKey; } }
@@ -87,6 +149,25 @@ namespace ObvoRia {
             Ui.ApplyDarkFrame(this);
         }
 
+        // Screenshot mode: once layout and rendering are done, save the window as PNG and close.
+        private void CaptureScreenshot(string path) {
+            Dispatcher.BeginInvoke(new Action(delegate {
+                Ui.SavePng(this, path);
+                Close();
+            }), System.Windows.Threading.DispatcherPriority.ApplicationIdle);
+        }
+
+        // Redraw the profile card and the page (after the avatar changes).
+        private void Rebuild() {
+            UpdateProfile();
+            Render();
+        }
+
+        // The live panel loads with an online client, in online mode, with a session.
+        private bool LiveOnline {
+            get { return online != null && user.Mode == AccessMode.Online && user.Session != null; }
+        }
+
         private TextBlock T(string s, double size, Brush color = null, bool bold = false) {
             return Ui.T(s, size, color, bold);
         }
@@ -121,20 +202,6 @@ namespace ObvoRia {
             LoadLive();
         }
 
-        private async void LoadLive() {
-            List<LiveStreamer> next = null;
-            string error = null;
-            if (online != null) {
-                try { next = await online.Streamers(); }
-                catch (Exception ex) { error = "ดึงรายชื่อคนไลฟ์ไม่ได้ — " + ex.Message; }
-            }
-            // A failed refresh stores null, not the old list. The rows are replaced by the error
-            // and retry link until a later load succeeds.
-            liveList = next;
-            liveError = error;
-            DrawLive();
-        }
-
         private void DrawLive() {
             // Calls made before the sidebar panel exists are ignored.
             if (friends == null) return;
@@ -153,7 +220,7 @@ namespace ObvoRia {
             // ยังไม่ตั้งค่าออนไลน์ / ยังไม่เข้าระบบ = บอกวิธีเปิด
             if (!LiveOnline) {
                 friends.Children.Add(Spacer(18));
-                var hint = T(user.Mode == UserMode.LocalOnly
+                var hint = T(user.Mode == AccessMode.LocalOnly
                     ? "ยังไม่ได้ตั้งค่าระบบออนไลน์"
                     : "เข้าสู่ระบบออนไลน์เพื่อดูว่าใครกำลังไลฟ์เกมของร้าน",
                     15, LiveMuted);
@@ -455,28 +522,17 @@ namespace ObvoRia {
         }
 
         private async void ToggleFollow(LiveStreamer x) {
+            var s = user.Session;
+            var on = online;
+            bool follow = !x.Following;
             try {
                 // Local state changes only after the server call returns. If it throws, Following
-                // and LiveOrder keep their old values and the finally block redraws the unchanged
-                // row.
-                if (x.Following) {
-                    await online.Unfollow(x.UserCode);
-                    x.Following = false;
-                    data.LiveOrder.Remove(x.UserCode);
-                    Save();
-                } else {
-                    await online.Follow(x.UserCode);
-                    x.Following = true;
-                    // Removing every copy before adding keeps each user code in LiveOrder at most
-                    // once, with the newest follow last. That is why the unfollow branch's single
-                    // Remove is enough.
-                    data.LiveOrder.RemoveAll(c => c == x.UserCode);
-                    data.LiveOrder.Add(x.UserCode);
-                    Save();
-                }
+                // keeps its old value and the finally block redraws the unchanged row.
+                await System.Threading.Tasks.Task.Run(() => on.Follow(s, x.StreamerId, follow));
+                x.Following = follow;
                 Notify(x.Following ? "ติดตาม @" + x.Tiktok + " แล้ว" : "เลิกติดตาม @" + x.Tiktok + " แล้ว");
             } catch (Exception e) {
-                Alert("ทำรายการไม่สำเร็จ — " + OnlineError(e));
+                Alert("ทำรายการไม่สำเร็จ — " + e.Message);
             } finally {
                 DrawLive();
             }
@@ -488,19 +544,17 @@ namespace ObvoRia {
                 "ซ่อน @" + x.Tiktok + " ออกจากรายการไลฟ์ของทุกคนทั้งระบบใช่หรือไม่?\nเมื่อสตรีมเมอร์คนนั้นเลิกไลฟ์แล้วช่วงไหน ก็จะหายไปเอง",
                 "JalneTix", MessageBoxButton.YesNo, MessageBoxImage.Warning);
             if (confirm != MessageBoxResult.Yes) return;
+            var s = user.Session;
+            var on = online;
             try {
-                await login.Call("adminLiveHide", new Dictionary<string, object> {
-                    { "usercode", login.Session.Value }, { "userCode", x.UserCode }
-                });
+                await System.Threading.Tasks.Task.Run(() => on.HideStreamer(s, x.StreamerId, true, ""));
                 // The row is dropped locally only after the server accepts the hide. Declining the
                 // confirmation sends nothing.
-                data.LiveOrder.Remove(x.UserCode);
-                Save();
-                liveList.RemoveAll(c => c.UserCode == x.UserCode);
+                liveList.RemoveAll(c => c.StreamerId == x.StreamerId);
                 DrawLive();
                 Notify("ซ่อน @" + x.Tiktok + " จากรายการไลฟ์แล้ว");
             } catch (Exception e) {
-                Alert("ซ่อนไม่สำเร็จ — " + OnlineError(e));
+                Alert("ซ่อนไม่สำเร็จ — " + e.Message);
             }
         }
 
@@ -524,29 +578,26 @@ namespace ObvoRia {
                     // HideMyLive is checked on every poll as well as at start. Turning it on while
                     // playing ends the watch through this false result.
                     if (data.Account(Key).HideMyLive) return false;
-                    // A process that has exited, or one that cannot be opened by its pid, counts
-                    // as not running.
-                    try { using (var p = Process.GetProcessById(s.Pid)) { return !p.HasExited; } } catch (Exception) { return false; }
+                    return GameRunning(path);
                 },
                 delegate(BridgeLive bl) {
                     // The notice appears only on the first callback of this watch. Later callbacks
                     // still re-announce silently.
                     if (first) {
                         first = false;
-                        Notify("ประกาศ \u201cกำลังใช้ TikTok LIVE\u201d แล้ว — ชื่อของคุณขึ้นที่แถบกำลังไลฟ์ในหน้าเกม และที่นี่");
+                        Dispatcher.BeginInvoke((Action)delegate { Notify("ประกาศ \u201cกำลังใช้ TikTok LIVE\u201d แล้ว — ชื่อของคุณขึ้นที่แถบกำลังไลฟ์ในหน้าเกม และที่นี่"); });
                     }
                     try {
-                        on.GameLive(s.Token, gameId, bl.Handle, bl.MyLikes);
-                        on.GetStreamers();     // ประทับลง state ทันที ไม่ต้องรอรอบ 30 วิ
+                        on.Heartbeat(s, gameId, bl);
+                        Dispatcher.BeginInvoke((Action)LoadLive);     // ประทับลง state ทันที ไม่ต้องรอรอบ 30 วิ
                     } catch (Exception) {}
                 },
                 delegate {            // เกมปิดแล้ว → ถอนประกาศ แล้วรีเฟรชรายการ
                     // The announcement is revoked only when no process with the same full
                     // executable path is left. For example, a relaunch under a new pid keeps it.
                     if (GameRunning(path)) return;
-                    try { on.GameRevoke(s.Token); } catch (Exception) {}
-                    liveWatchGame = null;
-                    LoadLive();
+                    try { on.LiveEnd(s); } catch (Exception) {}
+                    Dispatcher.BeginInvoke((Action)delegate { liveWatchGame = null; LoadLive(); });
                 },
                 18776);
             liveWatcher.Start();

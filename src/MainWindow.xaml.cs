@@ -381,7 +381,7 @@ namespace ObvoRia
                     if (HasText(content, "฿199.00") || HasText(content, "ใส่ตะกร้า") || HasText(content, "เพิ่มลงตะกร้า")) throw new Exception("Game price or cart still shown on game cards");
                     results.Add("PASS: store page = membership plans (monthly ฿199 / yearly ฿1,990, benefits); no cart and no game prices");
                     // member: pay the yearly plan from the store page -> adds 365 days.
-                    long untilBefore = membership.Until.Value;
+                    DateTime untilBefore = membership.Until.Value;
                     SubscribeDialog("yearly");
                     var uiYearly = payUi;
                     WaitUntil(() => uiYearly.Status.Text.IndexOf("฿1,990.00", StringComparison.Ordinal) >= 0, 8000);
@@ -389,10 +389,10 @@ namespace ObvoRia
                     server.MarkPaid(uiYearly.Start.PaymentId);
                     WaitUntil(() => uiYearly.Done, 8000);
                     uiYearly.W.Close();
-                    // This assumes Until counts seconds. The threshold is 60 days = 60 × 24 × 3600
-                    // = 5,184,000. A 30-day plan adds 2,592,000 and cannot pass, while the yearly
-                    // plan adds 365 days = 31,536,000, so only a yearly extension satisfies it.
-                    WaitUntil(() => membership != null && (membership.Until ?? 0) - untilBefore > 60L * 24 * 3600, 8000);
+                    // Until is a date. The threshold is more than 60 days later: a 30-day plan
+                    // cannot pass, while the yearly plan adds 365 days, so only a yearly extension
+                    // satisfies it.
+                    WaitUntil(() => membership != null && membership.Until.HasValue && (membership.Until.Value - untilBefore).TotalDays > 60, 8000);
                     results.Add("PASS: yearly plan payment from the store page adds 365 days after server confirmation");
                     // closing the dialog while pending cancels the QR on the server
                     SubscribeDialog();
@@ -427,13 +427,13 @@ namespace ObvoRia
                     DrawLive();
                     // The follow tab must show its empty state before anyone is followed. The row
                     // then appearing there after ToggleFollow proves the follow took effect.
-                    if (!HasText(friends, "คนที่คุณติดตามยังไม่ได้ไลฟ์")) throw new Exception("Follow tab empty state wrong");
+                    if (!HasText(friends, "คนที่คุณติดตามยังไม่ได้ไลฟ์ตอนนี้")) throw new Exception("Follow tab empty state wrong");
                     // follow the streamer from the follow tab; the row then shows in it
                     var target = liveList[0];
                     ToggleFollow(target);
-                    // ToggleFollow completes asynchronously, so the redraw waits until the follow
-                    // set holds the user id.
-                    WaitUntil(() => follow.Contains(target.UserId), 8000);
+                    // ToggleFollow completes asynchronously, so the redraw waits until the streamer
+                    // shows as followed.
+                    WaitUntil(() => target.Following, 8000);
                     DrawLive();
                     if (!HasText(friends, "แอดมินไลฟ์")) throw new Exception("Followed streamer not in follow tab");
                     liveFollowTab = false;
@@ -477,7 +477,7 @@ namespace ObvoRia
                     WaitUntil(() => lastAlert != "", 8000);
                     if (lastAlert.IndexOf("ยกเลิกสมาชิกของ", StringComparison.Ordinal) < 0) throw new Exception("Revoke failed: " + lastAlert);
                     // launch-key setup reports readiness and shows the public key
-                    lastAlert = ""; AdminInitKeys();
+                    lastAlert = ""; ShowLaunchKeySetup();
                     WaitUntil(() => lastAlert != "", 8000);
                     if (lastAlert.IndexOf("พร้อมใช้งาน", StringComparison.Ordinal) < 0 || lastAlert.IndexOf(new string('A', 43), StringComparison.Ordinal) < 0) throw new Exception("Init keys failed: " + lastAlert);
                     results.Add("PASS: admin: grant/revoke membership by email, unknown email message, launch-key init shows the public key");

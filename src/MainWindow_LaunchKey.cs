@@ -14,7 +14,7 @@ namespace ObvoRia {
       LaunchKeyInfo k;
       try {
         // Task.Run keeps the window responsive while the key is prepared.
-        k = await Task.Run(() => ds.EnsureLaunchKey(s));
+        k = await Task.Run(() => ds.AdminInit(s));
       } catch (AuthException e) {
         Notify(StatusText());
         // Auth errors already carry a user-facing message, so it is shown without a prefix.
