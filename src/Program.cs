@@ -98,84 +98,16 @@ public static class Program
             // test-work beside the executable.
             if (args.Length > 0 && args[0] == "--self-test")
                 return SelfTest.Run(args.Length > 1 ? args[1] : Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "test-work"));
-
-            string shotPath = args.Length > 1 && args[0] == "--screenshot" ? args[1] : null;
-
-            // Only one Application may exist per process, and every window mode below shares this
-            // one.
-            var app = new Application();
-            if (args.Length > 1 && args[0] == "--ui-test")
-            {
-                string dir = args[1];
-                Directory.CreateDirectory(dir);
-                // The test run ends when this window closes, which happens in the finally block
-                // below.
-                app.ShutdownMode = ShutdownMode.OnMainWindowClose;
-                var w = new MainWindow(null, Path.Combine(dir, "ui-state.json"), null, null);
-                w.Loaded += delegate
-                {
-                    // Let WPF finish the initial layout and every queued binding pass before reading controls.
-                    w.Dispatcher.BeginInvoke(new Action(delegate
-                    {
-                        var results = new System.Collections.Generic.List<string>();
-                        try
-                        {
-                            w.UiTest(dir, results);
-                            // This runs after the main window test in the same pass, so an
-                            // exception there skips it.
-                            ObvoRia.LoginWindow.UiTest(dir, results);
-                        }
-                        catch (Exception e)
-                        {
-                            File.WriteAllText(Path.Combine(dir, "ui-failure.txt"), e.ToString());
-                            // This sets the value that Main returns once app.Run ends.
-                            Environment.ExitCode = 1;
-                        }
-                        finally
-                        {
-                            // Partial results are still written, and closing the window ends
-                            // app.Run.
-                            File.WriteAllText(Path.Combine(dir, "ui-results.txt"), string.Join(Environment.NewLine, results.ToArray()), System.Text.Encoding.UTF8);
-                            w.Close();
-                        }
-                    }), System.Windows.Threading.DispatcherPriority.ApplicationIdle);
-                };
-                app.Run(w);
-                return Environment.ExitCode;
-            }
             if (args.Length > 1 && args[0] == "--check-online")
                 return CheckOnline(args[1]);
             // `--release-key-init <file>` generates a fresh release-signing key.
             // Exits before any window so it runs headless.
             if (args.Length > 1 && args[0] == "--release-key-init")
                 return LauncherUpdater.KeyInitCommand(args[1]);
-            if (args.Length > 1 && args[0] == "--login-screenshot")
-            {
-                var lw = CreateLoginService();
-                app.Run(new ObvoRia.LoginWindow(lw, false, args[1]));
-                return 0;
-            }
 
-            // Only the screenshot and normal runs reach this point. Marking the exception handled
-            // keeps the app alive after the message.
-            app.DispatcherUnhandledException += delegate(object sender, System.Windows.Threading.DispatcherUnhandledExceptionEventArgs e)
-            {
-                MessageBox.Show(e.Exception.Message, "ObvoRia Store");
-                e.Handled = true;
-            };
-
-            if (shotPath != null)
-            {
-                app.Run(new ObvoRia.MainWindow(shotPath, null, null, null));
-                return 0;
-            }
-
-            // Account sign-in is the FIRST window.
-            AppFlow.Start(app, CreateLoginService());
-            // The Application runs with no main window; AppFlow opens the windows and decides when
-            // to shut down.
-            app.Run();
-            return 0;
+            // The headless modes above never reach a WPF type; the window modes live in a method
+            // of their own, so Main itself runs where WPF does not.
+            return RunWindows(args);
         }
         catch (Exception e)
         {
@@ -183,6 +115,81 @@ public static class Program
             File.WriteAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "error.log"), e.ToString());
             return 1;
         }
+    }
+
+    static int RunWindows(string[] args)
+    {
+        string shotPath = args.Length > 1 && args[0] == "--screenshot" ? args[1] : null;
+
+        // Only one Application may exist per process, and every window mode below shares this
+        // one.
+        var app = new Application();
+        if (args.Length > 1 && args[0] == "--ui-test")
+        {
+            string dir = args[1];
+            Directory.CreateDirectory(dir);
+            // The test run ends when this window closes, which happens in the finally block
+            // below.
+            app.ShutdownMode = ShutdownMode.OnMainWindowClose;
+            var w = new MainWindow(null, Path.Combine(dir, "ui-state.json"), null, null);
+            w.Loaded += delegate
+            {
+                // Let WPF finish the initial layout and every queued binding pass before reading controls.
+                w.Dispatcher.BeginInvoke(new Action(delegate
+                {
+                    var results = new System.Collections.Generic.List<string>();
+                    try
+                    {
+                        w.UiTest(dir, results);
+                        // This runs after the main window test in the same pass, so an
+                        // exception there skips it.
+                        ObvoRia.LoginWindow.UiTest(dir, results);
+                    }
+                    catch (Exception e)
+                    {
+                        File.WriteAllText(Path.Combine(dir, "ui-failure.txt"), e.ToString());
+                        // This sets the value that Main returns once app.Run ends.
+                        Environment.ExitCode = 1;
+                    }
+                    finally
+                    {
+                        // Partial results are still written, and closing the window ends
+                        // app.Run.
+                        File.WriteAllText(Path.Combine(dir, "ui-results.txt"), string.Join(Environment.NewLine, results.ToArray()), System.Text.Encoding.UTF8);
+                        w.Close();
+                    }
+                }), System.Windows.Threading.DispatcherPriority.ApplicationIdle);
+            };
+            app.Run(w);
+            return Environment.ExitCode;
+        }
+        if (args.Length > 1 && args[0] == "--login-screenshot")
+        {
+            var lw = CreateLoginService();
+            app.Run(new ObvoRia.LoginWindow(lw, false, args[1]));
+            return 0;
+        }
+
+        // Only the screenshot and normal runs reach this point. Marking the exception handled
+        // keeps the app alive after the message.
+        app.DispatcherUnhandledException += delegate(object sender, System.Windows.Threading.DispatcherUnhandledExceptionEventArgs e)
+        {
+            MessageBox.Show(e.Exception.Message, "ObvoRia Store");
+            e.Handled = true;
+        };
+
+        if (shotPath != null)
+        {
+            app.Run(new ObvoRia.MainWindow(shotPath, null, null, null));
+            return 0;
+        }
+
+        // Account sign-in is the FIRST window.
+        AppFlow.Start(app, CreateLoginService());
+        // The Application runs with no main window; AppFlow opens the windows and decides when
+        // to shut down.
+        app.Run();
+        return 0;
     }
 }
 }
