@@ -37,7 +37,7 @@ namespace ObvoRia
             membership = mi;
             membershipError = error;
             membershipFor = owner;
-            if (page == "ดาวน์โหลด" || page == "การตั้งค่า") Render();
+            if (page == "ดาวน์โหลด" || page == "การตั้งค่า" || page == "ร้านค้า") Render();
         }
 
         // --- payment (QR PromptPay) ---

@@ -380,7 +380,7 @@ namespace ObvoRia
                     // The avatar is stored as a full path to the user's own file and is not copied
                     // into Data/Media. A path that does not exist clears it.
                     if (File.Exists(profile)) data.Avatar = profile; else data.Avatar = "";
-                    Save(); Render(); Notify("บันทึกโปรไฟล์แล้ว");
+                    Save(); Rebuild(); Notify("บันทึกโปรไฟล์แล้ว");
                 }, true);
                 b.Margin = new Thickness(0, 18, 0, 0); b.HorizontalAlignment = HorizontalAlignment.Left; p.Children.Add(b);
                 TextBlock local = T("ยังไม่ได้ตั้งค่าบัญชีออนไลน์ — ใช้โปรไฟล์ในเครื่องแบบเดิม\nตั้งค่าเซิร์ฟเวอร์บัญชีได้ตามคู่มือ Online/SETUP-SUPABASE-th.txt", 14, Muted);

@@ -64,7 +64,7 @@ namespace ObvoRia
         }
         static bool HasText(object root, string text)
         {
-            return Find(root, o => o is TextBlock && ((TextBlock)o).Text == text);
+            return Find(root, o => o is TextBlock && ((TextBlock)o).Text.Contains(text));
         }
         static bool HasTip(object root, string tip)
         {

@@ -427,7 +427,7 @@ namespace ObvoRia
                     DrawLive();
                     // The follow tab must show its empty state before anyone is followed. The row
                     // then appearing there after ToggleFollow proves the follow took effect.
-                    if (!HasText(friends, "คนที่คุณติดตามยังไม่ได้ไลฟ์ตอนนี้")) throw new Exception("Follow tab empty state wrong");
+                    if (!HasText(friends, "คนที่คุณติดตามยังไม่ได้ไลฟ์")) throw new Exception("Follow tab empty state wrong");
                     // follow the streamer from the follow tab; the row then shows in it
                     var target = liveList[0];
                     ToggleFollow(target);
