@@ -190,7 +190,15 @@ namespace ObvoRia
             else
             {
                 if (adminOverview == null && !adminLoading && adminError == null) LoadAdminOverview();
-                if (adminError != null) { p.Children.Add(T(adminError, 15, Ui.ErrorText)); return; }
+                if (adminError != null)
+                {
+                    p.Children.Add(T(adminError, 15, Ui.ErrorText));
+                    var retry = Btn("ลองอีกครั้ง", LoadAdminOverview, false, "refresh");
+                    retry.Margin = new Thickness(0, 12, 0, 0);
+                    retry.HorizontalAlignment = HorizontalAlignment.Left;
+                    p.Children.Add(retry);
+                    return;
+                }
                 if (adminOverview == null) { p.Children.Add(T("กำลังโหลดข้อมูลหลังบ้าน…", 15, Muted)); return; }
                 var o = adminOverview;
                 var stats = new System.Windows.Controls.Primitives.UniformGrid { Columns = 4 };
