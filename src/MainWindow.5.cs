@@ -125,7 +125,7 @@ public partial class MainWindow : Window {
     var info = membership ?? new MembershipInfo();
     var plans = new System.Windows.Controls.Primitives.UniformGrid { Columns = 2, Margin = new Thickness(0, 4, 0, 8) };
     // Each card gets its plan key ("monthly" or "yearly"), which PlanCard passes on to
-    // SubscribeDialog.
+    // SubscribeWithPlan.
     plans.Children.Add(PlanCard("รายเดือน", info.PriceText,
       "ต่อ " + info.Days + " วัน", null, "monthly", false));
     plans.Children.Add(PlanCard("รายปี", info.YearlyPriceText,
@@ -188,7 +188,7 @@ public partial class MainWindow : Window {
     // MemberNow is also true for admins. The extra IsMember check keeps admins on "subscribe"
     // wording, and only real members see "renew".
     var action = MemberNow && membership != null && membership.IsMember ? "ต่ออายุ " + name : "สมัคร" + name;
-    var b = Btn(action, () => SubscribeDialog(plan), highlight, "star");
+    var b = Btn(action, () => SubscribeWithPlan(plan), highlight, "star");
     b.HorizontalAlignment = HorizontalAlignment.Stretch;
     p.Children.Add(b);
     var box = Box(p);

@@ -573,7 +573,8 @@ namespace ObvoRia {
             var path = executable;
             bool first = true;
             liveWatchGame = gameId;
-            liveWatcher = new LiveWatcher(
+            LiveWatcher w = null;
+            w = liveWatcher = new LiveWatcher(
                 delegate {            // เกมยังเปิดอยู่ และบัญชีนี้ยังไม่ซ่อนชื่อ
                     // HideMyLive is checked on every poll as well as at start. Turning it on while
                     // playing ends the watch through this false result.
@@ -592,10 +593,8 @@ namespace ObvoRia {
                         Dispatcher.BeginInvoke((Action)LoadLive);     // ประทับลง state ทันที ไม่ต้องรอรอบ 30 วิ
                     } catch (Exception) {}
                 },
-                delegate {            // เกมปิดแล้ว → ถอนประกาศ แล้วรีเฟรชรายการ
-                    // The announcement is revoked only when no process with the same full
-                    // executable path is left. For example, a relaunch under a new pid keeps it.
-                    if (GameRunning(path)) return;
+                delegate {            // เกมปิด ไลฟ์จบ หรือซ่อนชื่อ → ถอนประกาศ แล้วรีเฟรชรายการ
+                    if (liveWatcher != w) return;     // เกมใหม่เริ่มดูต่อแล้ว ไม่ถอนประกาศ
                     try { on.LiveEnd(s); } catch (Exception) {}
                     Dispatcher.BeginInvoke((Action)delegate { liveWatchGame = null; LoadLive(); });
                 },
