@@ -84,22 +84,26 @@ namespace ObvoRia
             lines.Add("INFO: เข้าสู่ระบบด้วยอีเมล = " + (OnlineConfig.Str(external, "email") == "True" ? "เปิด" : "ปิด")
                 + ", เปิดรับสมัคร = " + (OnlineConfig.Str(settings, "disable_signup") == "True" ? "ปิด" : "เปิด")
                 + ", ยืนยันอีเมล = " + (OnlineConfig.Str(settings, "mailer_autoconfirm") == "True" ? "ปิด (สมัครแล้วเข้าได้ทันที)" : "เปิด"));
+            // An empty row list is what row policies that hide every row answer: nothing was read.
+            string profilesBlocked = "PASS: มีตาราง profiles และผู้ที่ไม่ได้ล็อกอินอ่านไม่ได้ (RLS/สิทธิ์ทำงาน)";
+            string releasesBlocked = "PASS: มีตารางระบบดาวน์โหลด และผู้ที่ไม่ได้ล็อกอินอ่านไม่ได้";
             try
             {
-                Call("GET", "/rest/v1/profiles?select=id&limit=1", null, null);
-                lines.Add("WARN: ผู้ที่ไม่ได้ล็อกอินอ่านตาราง profiles ได้ — ตรวจ RLS/สิทธิ์ใน supabase-setup.sql");
+                object[] rows = Call("GET", "/rest/v1/profiles?select=id&limit=1", null, null) as object[];
+                lines.Add(rows != null && rows.Length == 0 ? profilesBlocked : "WARN: ผู้ที่ไม่ได้ล็อกอินอ่านตาราง profiles ได้ — ตรวจ RLS/สิทธิ์ใน supabase-setup.sql");
             }
             catch (AuthException ex)
             {
-                // Only a missing profiles table aborts the diagnosis. Any other failure of the
-                // anonymous read is reported as PASS, on the grounds that access is being blocked.
-                if (ex.Code == "profile_missing") throw;
-                lines.Add("PASS: มีตาราง profiles และผู้ที่ไม่ได้ล็อกอินอ่านไม่ได้ (RLS/สิทธิ์ทำงาน)");
+                // A missing profiles table or a network failure aborts the diagnosis. Any other
+                // failure of the anonymous read is reported as PASS, on the grounds that access is
+                // being blocked.
+                if (ex.Code == "profile_missing" || ex.IsNetwork) throw;
+                lines.Add(profilesBlocked);
             }
             try
             {
-                Call("GET", "/rest/v1/game_releases?select=id&limit=1", null, null);
-                lines.Add("WARN: ผู้ที่ไม่ได้ล็อกอินอ่านตาราง game_releases ได้ — ตรวจสิทธิ์ใน supabase-downloads.sql");
+                object[] rows = Call("GET", "/rest/v1/game_releases?select=id&limit=1", null, null) as object[];
+                lines.Add(rows != null && rows.Length == 0 ? releasesBlocked : "WARN: ผู้ที่ไม่ได้ล็อกอินอ่านตาราง game_releases ได้ — ตรวจสิทธิ์ใน supabase-downloads.sql");
             }
             catch (AuthException ex)
             {
@@ -108,7 +112,7 @@ namespace ObvoRia
                 if (ex.Code == "downloads_setup_missing")
                     lines.Add("INFO: ยังไม่ได้รัน Online/supabase-downloads.sql (ระบบดาวน์โหลดยังใช้ไม่ได้)");
                 else if (ex.IsNetwork) throw;
-                else lines.Add("PASS: มีตารางระบบดาวน์โหลด และผู้ที่ไม่ได้ล็อกอินอ่านไม่ได้");
+                else lines.Add(releasesBlocked);
             }
             return lines;
         }
