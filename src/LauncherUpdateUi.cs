@@ -94,7 +94,8 @@ namespace ObvoRia {
         skipped = r.Version;
         return;
       }
-      Install(r);
+      // Another offer may have started an install while this prompt waited.
+      if (!busy) Install(r);
     }
 
     /// <summary>มีการดาวน์โหลด/อัปโหลดกำลังรันอยู่หรือไม่ — ห้ามอัปเดตพร้อมกัน</summary>

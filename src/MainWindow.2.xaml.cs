@@ -114,17 +114,16 @@ namespace ObvoRia
                     }
                     // still pending: keep waiting
                 }
-                catch (AuthException ex)
+                catch (Exception ex)
                 {
                     // An invalid session stops polling, since further calls would fail the same
                     // way.
-                    if (ex.SessionInvalid) { ui.Status.Text = ex.Message; ui.Status.Foreground = Ui.ErrorText; return; }
+                    if (ex is AuthException && ((AuthException)ex).SessionInvalid) { ui.Status.Text = ex.Message; ui.Status.Foreground = Ui.ErrorText; return; }
                     misses++;
                     // After three failures in a row the user is told to wait, and polling
                     // continues until expiry.
                     if (misses >= 3) ui.Status.Text = "ยังติดต่อเซิร์ฟเวอร์ไม่ได้ • ถ้าจ่ายแล้วไม่ต้องจ่ายซ้ำ ระบบจะตรวจต่อให้";
                 }
-                catch (Exception) { misses++; }
             }
         }
 
@@ -154,7 +153,7 @@ namespace ObvoRia
         {
             email = (email ?? "").Trim();
             int d;
-            if (!int.TryParse((daysText ?? "").Trim(), NumberStyles.Integer, CultureInfo.InvariantCulture, out d)) { Alert("จำนวนวันต้องเป็นตัวเลข 1–366"); return; }
+            if (!int.TryParse((daysText ?? "").Trim(), NumberStyles.Integer, CultureInfo.InvariantCulture, out d) || d < 1 || d > 366) { Alert("จำนวนวันต้องเป็นตัวเลข 1–366"); return; }
             if (!Confirm("มอบสมาชิก " + d + " วัน ให้ " + email + "?")) return;
             var s = user.Session;
             var ds = downloads;

@@ -243,12 +243,17 @@ namespace ObvoRia
                     Alert("มีเกมหนึ่งเกมได้เพียงหนึ่งรายการ — บันทึกการแก้ไขในรายการเดิม");
                     return;
                 }
+                // The images are copied before any field is assigned, so a cover or banner that
+                // cannot be copied leaves the game unchanged.
+                string coverFile, bannerFile;
+                try { coverFile = CopyMedia(cover.Text); bannerFile = CopyMedia(banner.Text); }
+                catch (Exception ex) { Alert("คัดลอกไฟล์ภาพไม่ได้: " + ex.Message); return; }
                 // An edit changes the original object in place, so only a new game needs adding to
                 // data.Games.
                 g.Title = title.Text.Trim(); g.Price = pr; g.Category = category.Text.Trim();
                 // An empty cover or banner is stored as "". A non-empty executable is stored as an
                 // absolute path.
-                g.Description = desc.Text.Trim(); g.Cover = CopyMedia(cover.Text); g.Banner = CopyMedia(banner.Text); g.Executable = exe.Text == "" ? "" : Path.GetFullPath(exe.Text);
+                g.Description = desc.Text.Trim(); g.Cover = coverFile; g.Banner = bannerFile; g.Executable = exe.Text == "" ? "" : Path.GetFullPath(exe.Text);
                 if (original == null) data.Games.Add(g);
                 Save(); Render(); w.Close(); Notify("บันทึกข้อมูลเกมแล้ว");
             }, true, "check");
@@ -352,7 +357,8 @@ namespace ObvoRia
                 info.Children.Add(T(g.Title, 18, null, true));
                 info.Children.Add(T(Money(g.Price), 16, Orange));
                 row.Children.Add(info);
-                Button remove = Btn("นำออก", (Action)delegate { MyCart.Remove(g.Id); Save(); }); Grid.SetColumn(remove, 1); row.Children.Add(remove);
+                // The dialog is opened again so its list and total leave the removed game out.
+                Button remove = Btn("นำออก", (Action)delegate { MyCart.Remove(g.Id); Save(); Render(); w.Close(); ShowCart(); }); Grid.SetColumn(remove, 1); row.Children.Add(remove);
                 p.Children.Add(row);
             }
             Rule(bottom);

@@ -142,6 +142,9 @@ namespace ObvoRia
             catch (AuthException e) { adminUsersError = e.Message; }
             catch (Exception e) { adminUsersError = "ค้นหาไม่สำเร็จ: " + e.Message; }
             finally { adminUsersLoading = false; }
+            // A search started while this one ran was dropped above: run it now in place of these
+            // results.
+            if (q != adminQuery) { adminUsers = null; LoadAdminUsers(); }
             if (page == AdminPageName) Render();
         }
         // หน้าหลังบ้าน (แอดมินออนไลน์เท่านั้น): ภาพรวม / ผู้ใช้และสมาชิก / เกมและอัปเดต

@@ -158,8 +158,8 @@ namespace ObvoRia
                 // is ignored because the publish already succeeded.
                 if (Path.GetFullPath(FullFile(local.Executable)).Equals(Path.GetFullPath(exeFile), StringComparison.OrdinalIgnoreCase))
                 { try { GameInstaller.WriteMarker(dir, result); } catch { } }
-                try { Save(); } catch { }
-                Notify("เผยแพร่ " + title + " เวอร์ชัน " + version + " แล้ว (" + Size(result.SizeBytes) + ")");
+                try { Save(); Notify("เผยแพร่ " + title + " เวอร์ชัน " + version + " แล้ว (" + Size(result.SizeBytes) + ")"); }
+                catch (Exception ex) { Alert("เผยแพร่แล้ว แต่บันทึกรายการเกมไม่ได้: " + ex.Message); }
                 // Clearing the cache makes the next visit fetch the list again, so the new version
                 // appears.
                 releases = null; releasesError = null; // re-read the server list on next visit

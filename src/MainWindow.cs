@@ -582,14 +582,14 @@ namespace ObvoRia {
                     return GameRunning(path);
                 },
                 delegate(BridgeLive bl) {
-                    // The notice appears only on the first callback of this watch. Later callbacks
-                    // still re-announce silently.
-                    if (first) {
-                        first = false;
-                        Dispatcher.BeginInvoke((Action)delegate { Notify("ประกาศ \u201cกำลังใช้ TikTok LIVE\u201d แล้ว — ชื่อของคุณขึ้นที่แถบกำลังไลฟ์ในหน้าเกม และที่นี่"); });
-                    }
                     try {
                         on.Heartbeat(s, gameId, bl);
+                        // The notice appears only after the first announcement the server accepts.
+                        // Later callbacks still re-announce silently.
+                        if (first) {
+                            first = false;
+                            Dispatcher.BeginInvoke((Action)delegate { Notify("ประกาศ \u201cกำลังใช้ TikTok LIVE\u201d แล้ว — ชื่อของคุณขึ้นที่แถบกำลังไลฟ์ในหน้าเกม และที่นี่"); });
+                        }
                         Dispatcher.BeginInvoke((Action)LoadLive);     // ประทับลง state ทันที ไม่ต้องรอรอบ 30 วิ
                     } catch (Exception) {}
                 },

@@ -300,7 +300,7 @@ namespace ObvoRia
                 // Every field replaced below is saved first. The finally block restores them,
                 // removes localGame and closes any open pay dialog so later tests start from the
                 // earlier state.
-                var savedLogin = this.login; var savedDownloads = downloads; var savedStart = startProcess; int savedPoll = payPollMs;
+                var savedLogin = this.login; var savedDownloads = downloads; var savedOnline = online; var savedUser = user; var savedStart = startProcess; int savedPoll = payPollMs;
                 var started = new System.Collections.Generic.List<ProcessStartInfo>();
                 try
                 {
@@ -482,7 +482,7 @@ namespace ObvoRia
                     if (lastAlert.IndexOf("พร้อมใช้งาน", StringComparison.Ordinal) < 0 || lastAlert.IndexOf(new string('A', 43), StringComparison.Ordinal) < 0) throw new Exception("Init keys failed: " + lastAlert);
                     results.Add("PASS: admin: grant/revoke membership by email, unknown email message, launch-key init shows the public key");
                 }
-                finally { this.login = savedLogin; downloads = savedDownloads; online = null; liveList = null; startProcess = savedStart; payPollMs = savedPoll; releases = null; releasesError = null; membership = null; membershipFor = null; data.Games.Remove(localGame); if (payUi != null) payUi.W.Close(); }
+                finally { this.login = savedLogin; downloads = savedDownloads; online = savedOnline; user = savedUser; liveList = null; startProcess = savedStart; payPollMs = savedPoll; releases = null; releasesError = null; membership = null; membershipFor = null; data.Games.Remove(localGame); if (payUi != null) payUi.W.Close(); }
             }
         }
     }
