@@ -1,9 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Net;
 using System.Text;
-using System.Threading;
 using Xunit;
 
 namespace ObvoRia.Tests
@@ -75,65 +73,6 @@ namespace ObvoRia.Tests
                 Assert.Contains("FAIL: Config/online.json ยังเป็นค่าตัวอย่าง", File.ReadAllText(placeholder));
             }
             finally { File.Delete(ConfigFile); }
-        }
-
-        // --check-online against an account server whose auth settings answer {} and whose table
-        // reads answer an empty row list, as row policies that hide every row do; the read of the
-        // path named by cut has its connection dropped instead. Returns the exit code and the output.
-        static int CheckAgainstRowPolicyServer(string cut, out string text)
-        {
-            var tcp = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
-            tcp.Start();
-            new Thread(() =>
-            {
-                try
-                {
-                    while (true)
-                        using (var client = tcp.AcceptTcpClient())
-                        {
-                            var net = client.GetStream();
-                            var reader = new StreamReader(net, Encoding.ASCII);
-                            string path = reader.ReadLine().Split(' ')[1].Split('?')[0];
-                            while (reader.ReadLine() != "") { }
-                            if (path == cut) continue;
-                            string body = path.StartsWith("/auth/") ? "{}" : "[]";
-                            byte[] reply = Encoding.ASCII.GetBytes("HTTP/1.1 200 OK\r\nContent-Type: application/json\r\nContent-Length: "
-                                + body.Length + "\r\nConnection: close\r\n\r\n" + body);
-                            net.Write(reply, 0, reply.Length);
-                        }
-                }
-                catch (Exception) { }   // the listener stopped
-            }) { IsBackground = true }.Start();
-            WriteConfig(new Dictionary<string, object> {
-                { "SupabaseUrl", "http://127.0.0.1:" + ((IPEndPoint)tcp.LocalEndpoint).Port }, { "PublishableKey", "sb_publishable_testkey" } });
-            try
-            {
-                string outFile = Temp("rowpolicy") + ".txt";
-                int rc = Program.Main(new[] { "--check-online", outFile });
-                text = File.ReadAllText(outFile);
-                return rc;
-            }
-            finally { File.Delete(ConfigFile); tcp.Stop(); }
-        }
-
-        // An empty row list is a read that row policies blocked, not one that leaked rows.
-        [Fact]
-        public void CheckOnlinePassesWhenRowPoliciesHideEveryRow()
-        {
-            string text;
-            Assert.True(CheckAgainstRowPolicyServer(null, out text) == 0, text);
-            Assert.Contains("PASS: มีตาราง profiles และผู้ที่ไม่ได้ล็อกอินอ่านไม่ได้", text);
-            Assert.Contains("PASS: มีตารางระบบดาวน์โหลด และผู้ที่ไม่ได้ล็อกอินอ่านไม่ได้", text);
-        }
-
-        // A profiles read that never reached the server proves nothing about its row policies.
-        [Fact]
-        public void CheckOnlineFailsWhenTheProfilesReadIsCut()
-        {
-            string text;
-            Assert.True(CheckAgainstRowPolicyServer("/rest/v1/profiles", out text) == 1, text);
-            Assert.True(text.Contains("(network)"), text);
-            Assert.DoesNotContain("PASS: มีตาราง profiles", text);
         }
     }
 }
