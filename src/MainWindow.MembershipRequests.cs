@@ -5,7 +5,7 @@ using System.Windows.Controls;
 
 namespace ObvoRia
 {
-    /// <summary>The members area: account, downloads, admin.</summary>
+    /// <summary>Membership requests: status, QR payment, admin grant and revoke.</summary>
     public partial class MainWindow : Window
     {
         // --- member UI ---
