@@ -292,7 +292,7 @@ namespace ObvoRia
                     int n = 1;
                     while (sent < total)
                     {
-                        long size = Math.Min((long)PartSize, total - sent);
+                        long size = Math.Min(PartSize, total - sent);
                         Dictionary<string, object> resp = null;
                         int attempt = 0;
                         while (true)
@@ -348,7 +348,7 @@ namespace ObvoRia
                     while (remaining > 0)
                     {
                         ct.ThrowIfCancellationRequested();
-                        int r = fs.Read(buf, 0, (int)Math.Min((long)buf.Length, remaining));
+                        int r = fs.Read(buf, 0, (int)Math.Min(buf.Length, remaining));
                         // A short read means the file shrank while uploading. The IOException is
                         // turned into a retryable network error below.
                         if (r <= 0) throw new IOException("อ่านไฟล์ไม่ครบ");

@@ -170,7 +170,7 @@ namespace ObvoRia
         {
             Config = config;
             Store = store;
-            // Without a usable config the client stays null, and every call routed through C
+            // Without a usable config the client stays null, and every call routed through Client
             // throws "not_configured".
             if (config != null && config.Usable)
                 client = new SupabaseAuthClient(config);
@@ -178,9 +178,7 @@ namespace ObvoRia
 
         public bool Online { get { return client != null; } }
 
-        public SupabaseAuthClient Client { get { return C; } }
-
-        private SupabaseAuthClient C
+        public SupabaseAuthClient Client
         {
             get
             {
@@ -231,7 +229,7 @@ namespace ObvoRia
         {
             // The profile is loaded before saving so the cache holds it. If loading throws,
             // nothing is saved or cleared.
-            C.LoadProfile(s);
+            Client.LoadProfile(s);
             // Declining "remember" also removes any earlier remembered session.
             if (remember) Store.Save(s); else Store.Clear();
             return s;
@@ -239,12 +237,12 @@ namespace ObvoRia
 
         public AuthSession SignIn(string email, string password, bool remember)
         {
-            return Finish(C.SignIn(Clean(email), password), remember);
+            return Finish(Client.SignIn(Clean(email), password), remember);
         }
 
         public SignUpResult SignUp(string email, string password, string displayName, bool remember)
         {
-            SignUpResult r = C.SignUp(Clean(email), password, (displayName ?? "").Trim());
+            SignUpResult r = Client.SignUp(Clean(email), password, (displayName ?? "").Trim());
             // The session may be null until the emailed code is confirmed through ConfirmSignUp.
             if (r.Session != null) Finish(r.Session, remember);
             return r;
@@ -252,30 +250,30 @@ namespace ObvoRia
 
         public AuthSession ConfirmSignUp(string email, string code, bool remember)
         {
-            return Finish(C.VerifyOtp(Clean(email), (code ?? "").Trim(), "email"), remember);
+            return Finish(Client.VerifyOtp(Clean(email), (code ?? "").Trim(), "email"), remember);
         }
 
         public void ResendSignUp(string email)
         {
-            C.ResendSignup(Clean(email));
+            Client.ResendSignup(Clean(email));
         }
 
         public void SendPasswordReset(string email)
         {
-            C.Recover(Clean(email));
+            Client.Recover(Clean(email));
         }
 
         /// <summary>Full connectivity self-test.</summary>
         public List<string> Diagnose()
         {
-            return C.Diagnose();
+            return Client.Diagnose();
         }
 
         public AuthSession ResetPassword(string email, string code, string newPassword, bool remember)
         {
-            AuthSession s = C.VerifyOtp(Clean(email), (code ?? "").Trim(), "recovery");
+            AuthSession s = Client.VerifyOtp(Clean(email), (code ?? "").Trim(), "recovery");
             // The recovery session is persisted only after the new password is accepted.
-            C.UpdatePassword(s, newPassword);
+            Client.UpdatePassword(s, newPassword);
             return Finish(s, remember);
         }
 
@@ -285,8 +283,8 @@ namespace ObvoRia
         public AuthSession Resume(AuthSession cached, bool save = true)
         {
             // cached must not be null.
-            AuthSession s = C.Refresh(cached.RefreshToken);
-            C.LoadProfile(s);
+            AuthSession s = Client.Refresh(cached.RefreshToken);
+            Client.LoadProfile(s);
             if (save) Store.Save(s);
             return s;
         }
@@ -315,7 +313,7 @@ namespace ObvoRia
                 // Refreshes only within 60 seconds of expiry. With ExpiresAt 1000, a now of 939
                 // skips and a now of 940 refreshes.
                 if (s.ExpiresAt - 60 > Net.UnixNow()) return;
-                AuthSession fresh = C.Refresh(s.RefreshToken);
+                AuthSession fresh = Client.Refresh(s.RefreshToken);
                 // Tokens are copied into the caller's object so every holder of it sees the
                 // rotated pair.
                 s.AccessToken = fresh.AccessToken;
@@ -331,7 +329,7 @@ namespace ObvoRia
         {
             EnsureFresh(s);
             // name must not be null.
-            C.UpdateDisplayName(s, name.Trim());
+            Client.UpdateDisplayName(s, name.Trim());
             if (File.Exists(Store.FilePath)) Store.Save(s);
         }
 

@@ -35,7 +35,7 @@ namespace ObvoRia
             }
             // Toggling saves and re-renders the whole view, which rebuilds this card with the new
             // heart.
-            Button fav = Btn(data.IsFavorite(g, Key) ? "♥" : "♡", (Action)delegate { data.SetFavorite(g, Key, !data.IsFavorite(g, Key)); Save(); Render(); });
+            Button fav = Btn(data.IsFavorite(g, Key) ? "♥" : "♡", delegate { data.SetFavorite(g, Key, !data.IsFavorite(g, Key)); Save(); Render(); });
             fav.ToolTip = "รายการโปรด"; fav.Padding = new Thickness(8, 3, 8, 3);
             fav.HorizontalAlignment = HorizontalAlignment.Right; fav.VerticalAlignment = VerticalAlignment.Top; fav.Margin = new Thickness(8);
             top.Children.Add(fav);
@@ -61,7 +61,7 @@ namespace ObvoRia
             footer.Children.Add(mainAction);
             // The edit button is added only for catalog managers and sits in the Auto-width second
             // column.
-            if (user.CanManageCatalog) { Button edit = IconBtn("edit", (Action)delegate { EditGame(g); }, "แก้ไขข้อมูลเกม"); Grid.SetColumn(edit, 1); footer.Children.Add(edit); }
+            if (user.CanManageCatalog) { Button edit = IconBtn("edit", delegate { EditGame(g); }, "แก้ไขข้อมูลเกม"); Grid.SetColumn(edit, 1); footer.Children.Add(edit); }
             body.Children.Add(footer);
 
             Border card = Box(box, new LinearGradientBrush((Color)ColorConverter.ConvertFromString("#292929"), (Color)ColorConverter.ConvertFromString("#191919"), 90), 12);
@@ -358,7 +358,7 @@ namespace ObvoRia
                 info.Children.Add(T(Money(g.Price), 16, Orange));
                 row.Children.Add(info);
                 // The dialog is opened again so its list and total leave the removed game out.
-                Button remove = Btn("นำออก", (Action)delegate { MyCart.Remove(g.Id); Save(); Render(); w.Close(); ShowCart(); }); Grid.SetColumn(remove, 1); row.Children.Add(remove);
+                Button remove = Btn("นำออก", delegate { MyCart.Remove(g.Id); Save(); Render(); w.Close(); ShowCart(); }); Grid.SetColumn(remove, 1); row.Children.Add(remove);
                 p.Children.Add(row);
             }
             Rule(bottom);

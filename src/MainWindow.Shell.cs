@@ -25,7 +25,7 @@ namespace ObvoRia
             var grid = new Grid { Width = size, Height = size, Margin = new Thickness(0, 0, 12, 0) };
             grid.Children.Add(new System.Windows.Shapes.Ellipse
             {
-                Fill = image == null ? (System.Windows.Media.Brush)B("#39312a") : new System.Windows.Media.ImageBrush(image) { Stretch = System.Windows.Media.Stretch.UniformToFill },
+                Fill = image == null ? B("#39312a") : new System.Windows.Media.ImageBrush(image) { Stretch = System.Windows.Media.Stretch.UniformToFill },
                 Stroke = B("#b9a78e"), StrokeThickness = 1.5
             });
             // The fallback glyph is 45% of the avatar size, so a 52 px avatar gets a 23.4 px icon.
@@ -284,13 +284,11 @@ namespace ObvoRia
             var names = new List<string> { "หน้าแรก", "ร้านค้า", "คลังเกม", "รายการโปรด", "ดาวน์โหลด", "การตั้งค่า" };
             var icons = new List<string> { "home", "star", "library", "heart", "download", "settings" };
             if (IsAdmin) { names.Add(AdminPageName); icons.Add("shield"); }
-            string[] values = names.ToArray();
-            string[] images = icons.ToArray();
-            for (int i = 0; i < values.Length; i++)
+            for (int i = 0; i < names.Count; i++)
             {
                 // The page name is copied into a loop-local variable so each button's lambda
                 // captures its own value and not the shared loop index.
-                string p = values[i]; var button = Btn(p, () => Go(p), p == page, images[i]);
+                string p = names[i]; var button = Btn(p, () => Go(p), p == page, icons[i]);
                 // Buttons are shorter for admins so the extra seventh entry fits in the same
                 // sidebar height.
                 button.HorizontalContentAlignment = System.Windows.HorizontalAlignment.Left; button.Height = IsAdmin ? 54 : 60; button.Margin = new Thickness(0, 0, 0, 2); button.Padding = new Thickness(24, 10, 16, 10);

@@ -27,7 +27,7 @@ namespace ObvoRia {
         private StoreOnline online;
         private bool testing, uiTesting;
         private string lastAlert = "";
-        private bool? fq;
+        private bool? nextLogin;
 
         private string page = "หน้าแรก";
         private string query = "";
@@ -79,7 +79,7 @@ namespace ObvoRia {
         private string adminUsersError;
         private string adminQuery = "";
 
-        public bool? NextLogin { get { return fq; } private set { fq = value; } }
+        public bool? NextLogin { get { return nextLogin; } private set { nextLogin = value; } }
 
         private string Key { get { return user.StateKey; } }
 
@@ -445,7 +445,7 @@ namespace ObvoRia {
                 Width = 66, Height = 66,
                 VerticalAlignment = System.Windows.VerticalAlignment.Top,
                 Margin = new Thickness(0, 5, 0, 0),
-                Fill = avatar != null ? (Brush)new ImageBrush(avatar) { Stretch = Stretch.UniformToFill } : Ui.B("#2a2a2a")
+                Fill = avatar != null ? new ImageBrush(avatar) { Stretch = Stretch.UniformToFill } : Ui.B("#2a2a2a")
             };
             root.Children.Add(circle);
             // The user glyph covers the empty grey circle until the avatar is cached.
@@ -598,7 +598,7 @@ namespace ObvoRia {
                     try { on.LiveEnd(s); } catch (Exception) {}
                     Dispatcher.BeginInvoke((Action)delegate { liveWatchGame = null; LoadLive(); });
                 },
-                18776);
+                Live.BridgePort);
             liveWatcher.Start();
         }
 

@@ -59,7 +59,7 @@ public static class Program
                             // A null release means nothing is published yet, which is reported as
                             // INFO, not a failure.
                             lines.Add(rel == null ? "INFO: ยังไม่มีเวอร์ชันโปรแกรมบนเซิร์ฟเวอร์"
-                                : "PASS: เวอร์ชันโปรแกรมล่าสุดบนเซิร์ฟเวอร์ " + rel.Version + " (ลายเซ็นถูกต้อง)" + (LauncherUpdater.IsNewer(rel, "1.5.0") ? " • มีอัปเดต" : ""));
+                                : "PASS: เวอร์ชันโปรแกรมล่าสุดบนเซิร์ฟเวอร์ " + rel.Version + " (ลายเซ็นถูกต้อง)" + (LauncherUpdater.IsNewer(rel, AppInfo.Version) ? " • มีอัปเดต" : ""));
                         }
                         catch (AuthException e3) { lines.Add("FAIL: ตรวจอัปเดตโปรแกรม: " + e3.Message); rc = 1; }
                     }
@@ -165,8 +165,7 @@ public static class Program
         }
         if (args.Length > 1 && args[0] == "--login-screenshot")
         {
-            var lw = CreateLoginService();
-            app.Run(new ObvoRia.LoginWindow(lw, false, args[1]));
+            app.Run(new ObvoRia.LoginWindow(CreateLoginService(), false, args[1]));
             return 0;
         }
 

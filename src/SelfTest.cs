@@ -705,7 +705,7 @@ namespace ObvoRia {
                 // src now holds the marker written just above. It must not be packaged, and
                 // entries must use '/' even on Windows.
                 using (var zr = new ZipArchive(new MemoryStream(sb.Objects[publishedZip.ObjectKey]))) {
-                    Check(zr.Entries.All(x => !x.FullName.EndsWith(".obvoria-install.json"))
+                    Check(zr.Entries.All(x => !x.FullName.EndsWith(GameInstaller.MarkerFile))
                           && zr.Entries.Any(x => x.FullName == "MyGame_Data/level.bin"), "published zip excludes the local version marker and uses / paths");
                 }
                 report.Add("PASS: install folder and version marker found for relative, absolute and outside-Games game paths");

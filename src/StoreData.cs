@@ -26,7 +26,7 @@ namespace ObvoRia
 
         public StoreData()
         {
-            SchemaVersion = 2;
+            SchemaVersion = CurrentSchema;
             Games = new List<Game>();
             Cart = new List<string>();
             PlayerName = "ผู้ใช้ ObvoRia";
