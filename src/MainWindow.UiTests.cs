@@ -366,7 +366,7 @@ namespace ObvoRia
                     // The argument must be the exact prefix followed by a value matching
                     // Membership.TicketRe. The executable is compared case-insensitively because
                     // Windows paths ignore case.
-                    if (!arg.StartsWith(Membership.TicketArg, StringComparison.Ordinal) || !Membership.TicketRe.IsMatch(arg.Substring(Membership.TicketArg.Length)) || !string.Equals(started[0].FileName, localExe, StringComparison.OrdinalIgnoreCase)) throw new Exception("Ticket not passed to game: " + arg);
+                    if (!arg.StartsWith("--obvoria-ticket=", StringComparison.Ordinal) || !Membership.TicketRe.IsMatch(arg.Substring("--obvoria-ticket=".Length)) || !string.Equals(started[0].FileName, localExe, StringComparison.OrdinalIgnoreCase)) throw new Exception("Ticket not passed to game: " + arg);
                     results.Add("PASS: member: store game is started with a server-signed play ticket argument");
                     // membership plans shown on the store page; game cards show no price.
                     Go("ร้านค้า");
